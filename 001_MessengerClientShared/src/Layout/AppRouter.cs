@@ -1,0 +1,62 @@
+using Microsoft.AspNetCore.Components.Authorization;
+using Messenger.Client.Shared.Layout;
+using Microsoft.AspNetCore.Components.Routing;
+
+namespace Messenger.Client.Shared.Layout;
+
+/// <summary>Общий роутер навигации: страницы по умолчанию получают MainLayout, неавторизованный
+/// пользователь перенаправляется на вход, а пока идёт проверка входа показывается startup splash.</summary>
+public class AppRouter : ComponentBase
+{
+    /// <summary>
+    /// Route components are discovered in this assembly and in the shared assembly that contains
+    /// Home.
+    /// </summary>
+    [Parameter, EditorRequired]
+    public System.Reflection.Assembly AppAssembly { get; set; } = default!;
+
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    {
+        // Cascades the authentication state so that AuthorizeRouteView and the pages can read the
+        // sign-in status.
+        __builder.OpenComponent<CascadingAuthenticationState>(0);
+        __builder.AddAttribute(1, "ChildContent", (RenderFragment)(__builder2 =>
+        {
+            __builder2.OpenComponent<Router>(2);
+            __builder2.AddComponentParameter(3, "AppAssembly", AppAssembly);
+            __builder2.AddComponentParameter(4, "AdditionalAssemblies", new[] { typeof(Messenger.Client.Shared.Pages.Home).Assembly });
+            __builder2.AddComponentParameter(5, "NotFoundPage", typeof(Messenger.Client.Shared.Pages.NotFound));
+            __builder2.AddAttribute(6, "Found", (RenderFragment<RouteData>)(routeData => __builder3 =>
+            {
+                __builder3.OpenComponent<AuthorizeRouteView>(7);
+                __builder3.AddComponentParameter(8, "RouteData", routeData);
+                __builder3.AddComponentParameter(9, "DefaultLayout", typeof(MainLayout));
+                // For pages that require authorization, signed-out users are sent to the login
+                // page instead of seeing the content.
+                __builder3.AddAttribute(10, "NotAuthorized", (RenderFragment<AuthenticationState>)(context => __builder4 =>
+                {
+                    __builder4.OpenComponent<RedirectToLogin>(11);
+                    __builder4.CloseComponent();
+                }));
+                // Shown while the authentication state is still being resolved, so the startup
+                // splash stays up until sign-in has been checked.
+                __builder3.AddAttribute(12, "Authorizing", (RenderFragment)(__builder4 =>
+                {
+                    __builder4.AddMarkupContent(13, "<div class=\"auth-splash\" data-startup-splash role=\"status\" aria-live=\"polite\" b-uobnzf1g5c>" +
+                        "<div class=\"auth-splash-logo\" b-uobnzf1g5c><img src=\"_content/Messenger.Client.Shared/images/logo.svg\" alt b-uobnzf1g5c></div>\r\n                        " +
+                        "<div class=\"auth-splash-brand\" b-uobnzf1g5c><img src=\"_content/Messenger.Client.Shared/images/logo-wordmark.svg\" alt=\"Bellavo\" b-uobnzf1g5c></div>\r\n                        " +
+                        "<div class=\"auth-splash-progress\" aria-hidden=\"true\" b-uobnzf1g5c><span b-uobnzf1g5c></span></div></div>");
+                }));
+                __builder3.CloseComponent();
+                __builder3.AddMarkupContent(14, "\r\n            ");
+                // After each navigation, focus moves to the first h1 on the page.
+                __builder3.OpenComponent<FocusOnNavigate>(15);
+                __builder3.AddComponentParameter(16, "RouteData", routeData);
+                __builder3.AddComponentParameter(17, "Selector", "h1");
+                __builder3.CloseComponent();
+            }));
+            __builder2.CloseComponent();
+        }));
+        __builder.CloseComponent();
+    }
+}

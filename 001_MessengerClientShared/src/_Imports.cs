@@ -1,0 +1,16 @@
+global using System.Net.Http.Json;
+global using Microsoft.AspNetCore.Components;
+global using Microsoft.AspNetCore.Components.Authorization;
+global using Microsoft.Extensions.DependencyInjection;
+global using MudBlazor;
+global using Messenger.Contracts;
+global using Messenger.Contracts.Calls;
+global using Messenger.Contracts.Chats;
+global using Messenger.Contracts.Contacts;
+global using Messenger.Contracts.Conversations;
+global using Messenger.Contracts.Reactions;
+global using Messenger.Client.Core;
+global using Messenger.Client.Shared.Auth;
+global using Messenger.Client.Shared.Calls;
+global using Messenger.Client.Shared.Components;
+global using Messenger.Client.Shared.Services;

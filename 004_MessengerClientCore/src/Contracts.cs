@@ -1,0 +1,40 @@
+namespace Messenger.Client.Core;
+
+public enum IncomingMessageSurface
+{
+    InApp,
+    System,
+}
+
+public interface ISyncCursorStore
+{
+    Task<string> LoadAsync();
+
+    Task SaveAsync(string cursor);
+}
+
+public interface IInAppBrowser
+{
+    Task<bool> OpenAsync(Uri uri, CancellationToken cancellationToken = default);
+}
+
+public interface IAotProfileCapture
+{
+    bool IsSupported { get; }
+
+    Task<byte[]> CaptureAsync(CancellationToken cancellationToken);
+}
+
+public interface IClientErrorReporter
+{
+    void Report(string context, Exception exception);
+}
+
+public interface ICrashJournal
+{
+    CrashRecord LastCrash { get; }
+
+    string RecentExits { get; }
+
+    void Clear();
+}

@@ -1,0 +1,6 @@
+namespace Messenger.Contracts;
+
+/// <summary>
+/// Nothing here validates or deduplicates the numbers, and the type allows an empty list.
+/// </summary>
+public sealed record DiscoverContactsRequest(IReadOnlyList<string> Phones);
