@@ -18,23 +18,7 @@ public interface IInAppBrowser
     Task<bool> OpenAsync(Uri uri, CancellationToken cancellationToken = default);
 }
 
-public interface IAotProfileCapture
-{
-    bool IsSupported { get; }
-
-    Task<byte[]> CaptureAsync(CancellationToken cancellationToken);
-}
-
 public interface IClientErrorReporter
 {
     void Report(string context, Exception exception);
-}
-
-public interface ICrashJournal
-{
-    CrashRecord LastCrash { get; }
-
-    string RecentExits { get; }
-
-    void Clear();
 }

@@ -1,4 +1,4 @@
-namespace Messenger.Contracts;
+namespace Messenger.Contracts.Contacts;
 
 /// <summary>
 /// Nothing here validates or deduplicates the numbers, and the type allows an empty list.

@@ -1,4 +1,4 @@
-namespace Messenger.Contracts;
+namespace Messenger.Contracts.Calls;
 
 /// <summary>
 /// Relay server entry used when connecting calls.

@@ -268,12 +268,12 @@ public static class UpdatePackageStager
   private static void ValidateVersionDirectoryName(string value)
   {
     if(value.Length>128||!IsSafeWindowsSegment(value))
-      throw new ArgumentException("Version directory must be one safe path component.",nameof(value));
+      throw new ArgumentException("Version directory must be one safe path component.","versionDirectoryName");
   }
   private static bool IsSafeWindowsSegment(string segment)=>
     segment.Length is>0 and<=255&&segment!="."&&segment!=".."&&!segment.EndsWith('.')&&
     !segment.EndsWith(' ')&&!segment.Any(character=>char.IsControl(character)||
-      character is'"'or'*'or':'or'<'or'>'or'?'or'|')&&!IsReservedWindowsName(segment);
+      character is'"'or'*'or':'or'<'or'>'or'?'or'|'or'/'or'\\')&&!IsReservedWindowsName(segment);
   private static void EnsureContained(string root,string candidate)
   {
     string relative=Path.GetRelativePath(root,candidate);

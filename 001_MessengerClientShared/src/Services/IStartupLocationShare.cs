@@ -12,6 +12,9 @@ public interface IStartupLocationShare
     /// </summary>
     bool IsEnabled { get; }
 
+    /// <summary>
+    /// Takes the signed-in principal; cancellation defaults to none.
+    /// </summary>
     Task TryShareOnceAsync(ClaimsPrincipal user, CancellationToken cancellationToken = default);
 }
 

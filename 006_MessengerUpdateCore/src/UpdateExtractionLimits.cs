@@ -1,0 +1,3 @@
+namespace Messenger.Update.Core;
+public sealed record UpdateExtractionLimits(
+  int MaximumEntries,long MaximumExpandedBytes,long MaximumEntryBytes);
