@@ -1,0 +1,31 @@
+using Messenger.Client.Core;
+using Messenger.Client.Shared;
+using Messenger.Client.Shared.Services;
+using Messenger.Client.Web;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
+using MudBlazor.Services;
+
+var builder = WebAssemblyHostBuilder.CreateDefault(args);
+builder.RootComponents.Add<App>("#app");
+builder.RootComponents.Add<HeadOutlet>("head::after");
+
+// The API lives on the origin that serves this client, so cookies and relative paths agree.
+var apiBase = new Uri(builder.HostEnvironment.BaseAddress);
+builder.Configuration["Api:BaseUrl"] = apiBase.GetLeftPart(UriPartial.Authority);
+
+builder.Services.AddMudServices();
+builder.Services.AddAuthorizationCore();
+builder.Services.AddMessengerClient(apiBase, apiBase, () => new HttpClientHandler());
+builder.Services.AddSingleton<IAuthEndpointProvider>(new AuthEndpointProvider("/auth"));
+builder.Services.AddScoped<IPasskeyAuthLauncher, UnsupportedPasskeyAuthLauncher>();
+builder.Services.AddScoped<ITelegramAuthLauncher, UnsupportedTelegramAuthLauncher>();
+builder.Services.AddScoped<IAppUpdateService, UnsupportedAppUpdateService>();
+builder.Services.AddScoped<IBackgroundConnection, UnsupportedBackgroundConnection>();
+builder.Services.AddScoped<IStartupLocationShare, UnsupportedStartupLocationShare>();
+builder.Services.AddScoped<ICallDeviceControls, UnsupportedCallDeviceControls>();
+builder.Services.AddScoped<ISystemNotificationService, SystemNotificationService>();
+builder.Services.AddScoped<IAppBadgeService, BrowserAppBadgeService>();
+builder.Services.AddScoped<ISystemBars, NoSystemBars>();
+
+await builder.Build().RunAsync();
