@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 using Messenger.Update.Core;
 namespace Messenger.Update.Core.Tests;
 public sealed class UpdatePackageStagerTests:IDisposable
@@ -41,7 +40,9 @@ public sealed class UpdatePackageStagerTests:IDisposable
   {
     var manifest=WritePackage("app.dll");
     byte[] bytes=File.ReadAllBytes(Package);
-    bytes[bytes.Length/2]^=1;
+    // The first byte of the entry's data, after the 30-byte local header, its name and extra
+    // field. Without the hash check this would fail only during extraction, after the root exists.
+    bytes[30+BitConverter.ToUInt16(bytes,26)+BitConverter.ToUInt16(bytes,28)]^=1;
     File.WriteAllBytes(Package,bytes);
     await Assert.ThrowsAsync<InvalidDataException>(()=>StageAsync(manifest));
     Assert.False(Directory.Exists(Root));
