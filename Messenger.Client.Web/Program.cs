@@ -1,5 +1,6 @@
 using Messenger.Client.Core;
 using Messenger.Client.Shared;
+using Messenger.Client.Shared.Auth;
 using Messenger.Client.Shared.Services;
 using Messenger.Client.Web;
 using Microsoft.AspNetCore.Components.Web;
@@ -18,6 +19,10 @@ builder.Services.AddMudServices();
 builder.Services.AddAuthorizationCore();
 builder.Services.AddMessengerClient(apiBase, apiBase, () => new HttpClientHandler());
 builder.Services.AddSingleton<IAuthEndpointProvider>(new AuthEndpointProvider("/auth"));
+builder.Services.AddScoped<BrowserTokenStore>();
+builder.Services.AddScoped<ITokenStore>(sp => sp.GetRequiredService<BrowserTokenStore>());
+builder.Services.AddScoped<IAccessTokenAccessor>(sp => sp.GetRequiredService<BrowserTokenStore>());
+builder.Services.AddScoped<IExternalUriLauncher, BrowserExternalUriLauncher>();
 builder.Services.AddScoped<IPasskeyAuthLauncher, UnsupportedPasskeyAuthLauncher>();
 builder.Services.AddScoped<ITelegramAuthLauncher, UnsupportedTelegramAuthLauncher>();
 builder.Services.AddScoped<IAppUpdateService, UnsupportedAppUpdateService>();

@@ -48,6 +48,11 @@ public static class ClientServices
         });
         services.AddScoped<CallClient>();
         services.AddSingleton(TimeProvider.System);
+        // The refresher has its own HttpClient without the bearer and agreement handlers, so the
+        // token accessor can use it without a dependency cycle.
+        services.AddScoped(sp => new TokenRefresher(
+            new HttpClient(transport()) { BaseAddress = apiBase },
+            sp.GetRequiredService<IAuthEndpointProvider>()));
         services.AddScoped<TaxiClient>(sp =>
         {
             // The taxi client gets its own HttpClient with the taxi base address. It sends the

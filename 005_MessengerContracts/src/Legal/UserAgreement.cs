@@ -88,7 +88,7 @@ public static class UserAgreement
         // yyyy-MM-dd, and the consent statement.
         b.Append(Title).Append('\n')
          .Append(DocumentType).Append(' ').Append(Version).Append('\n')
-         .Append(EffectiveFrom.ToString("yyyy-MM-dd")).Append('\n')
+         .Append(EffectiveFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)).Append('\n')
          .Append(ConsentStatement).Append('\n');
         foreach (var section in Sections)
         {
