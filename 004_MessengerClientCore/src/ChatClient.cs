@@ -81,6 +81,9 @@ public class ChatClient : IAsyncDisposable
                 try
                 {
                     await _connection.StartAsync(ct);
+                    // Joins recorded while offline (a chat opened by link) are made now, before
+                    // reporting connected, as after a reconnect.
+                    await RestoreConversationsAsync(_connection);
                     ConnectionStateChanged?.Invoke(true);
                 }
                 catch

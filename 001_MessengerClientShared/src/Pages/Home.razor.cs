@@ -444,7 +444,21 @@ namespace Messenger.Client.Shared.Pages
             // _groupSetupId makes the ChatView for this Id open group setup once. GroupSetupOpened
             // clears it so reopening the chat doesn't repeat it.
             if (newGroup is not null)
-            { _groupSetupId = newGroup.Id; _lastNavId = newGroup.Id; _selectedTitle = null; _selectedTitleGenerated = false; Nav.NavigateTo($"/c/{newGroup.Id}"); }
+            { _groupSetupId = newGroup.Id; _lastNavId = newGroup.Id; _selectedTitle = null; _selectedTitleGenerated = false; _selectedOtherUserId = null; Nav.NavigateTo($"/c/{newGroup.Id}"); }
+        }
+
+        /// <summary>
+        /// Opens a chat from a list row or a stub row. The pane fields are filled here and
+        /// _lastNavId tells OnParametersSet not to look them up again; a stub without a title
+        /// shows the phone number.
+        /// </summary>
+        private void Select(ConversationSummaryDto c)
+        {
+            _selectedTitle = string.IsNullOrWhiteSpace(c.Title) ? c.OtherUserPhone : c.Title;
+            _selectedTitleGenerated = c.IsTitleGenerated;
+            _selectedOtherUserId = c.OtherUserId;
+            _lastNavId = c.Id;
+            Nav.NavigateTo($"/c/{c.Id}");
         }
 
         private void GroupSetupOpened() => _groupSetupId = null;

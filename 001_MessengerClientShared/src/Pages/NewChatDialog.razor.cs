@@ -34,7 +34,8 @@ public partial class NewChatDialog
             if (dir is not null)
             {
                 _users = dir.Contacts.Select(c => c.User).ToList();
-                foreach (var c in dir.Contacts) _localNames[c.User.Id] = c.LocalName;
+                foreach (var c in dir.Contacts)
+                    if (!string.IsNullOrWhiteSpace(c.LocalName)) _localNames[c.User.Id] = c.LocalName;
             }
         }
         catch { }
@@ -79,7 +80,8 @@ public partial class NewChatDialog
             ? _users
             : _users.Where(u => Name(u).Contains(_query, StringComparison.OrdinalIgnoreCase)
                 || u.Username.Contains(_query, StringComparison.OrdinalIgnoreCase)
-                || (u.Phone?.Contains(_query, StringComparison.Ordinal) ?? false))
+                || (u.Phone?.Contains(_query, StringComparison.Ordinal) ?? false)
+                || (KyrgyzPhoneNumber.TryNormalize(_query, out var phone) && u.Phone == phone))
                 .ToList();
 
     private void Select(UserDto u)

@@ -46,7 +46,7 @@ public sealed class AvatarService : IAvatarService
                 return hit;
             }
 
-            // Non-success responses leave this null, and that null is cached.
+            // A 404 leaves this null, and that null is cached.
             string? url = null;
             try
             {
@@ -57,6 +57,10 @@ public sealed class AvatarService : IAvatarService
                     // Responses without a content type are labelled as PNG.
                     var mime = resp.Content.Headers.ContentType?.MediaType ?? "image/png";
                     url = "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
+                }
+                else if (resp.StatusCode != System.Net.HttpStatusCode.NotFound)
+                {
+                    return null;
                 }
             }
             catch
