@@ -32,5 +32,9 @@ builder.Services.AddScoped<ICallDeviceControls, UnsupportedCallDeviceControls>()
 builder.Services.AddScoped<ISystemNotificationService, SystemNotificationService>();
 builder.Services.AddScoped<IAppBadgeService, BrowserAppBadgeService>();
 builder.Services.AddScoped<ISystemBars, NoSystemBars>();
+// Chats: the offline cache is one per app (ReadMarkerCache is a singleton over it).
+builder.Services.AddSingleton<IClientCache, BrowserClientCache>();
+builder.Services.AddScoped<IPushNotificationRegistration, UnsupportedPushNotificationRegistration>();
+builder.Services.AddScoped<IManagedDeviceCapability, UnsupportedManagedDeviceCapability>();
 
 await builder.Build().RunAsync();
