@@ -1,8 +1,12 @@
+using System.Text.Json.Serialization;
+
 namespace Messenger.Contracts;
 
 /// <summary>
 /// New parameters go last with defaults, keeping existing positional constructions compiling.
+/// JSON reads through the primary constructor, the one on the wire.
 /// </summary>
+[method: JsonConstructor]
 public record ConversationSummaryDto(
     Guid Id, string Type, string Title,
     string? LastMessage, DateTimeOffset? LastMessageAt,

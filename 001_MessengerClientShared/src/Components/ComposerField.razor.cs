@@ -52,7 +52,9 @@ public class ComposerField : ComponentBase
         __builder.AddComponentParameter(3, "Placeholder", "Сообщение…");
         __builder.AddComponentParameter(4, "Variant", Variant.Outlined);
         __builder.AddComponentParameter(5, "Margin", Margin.Dense);
-        __builder.AddComponentParameter(6, "AutoGrow", true);
+        // Immediate: the text reaches the composer on every keystroke, so the send button
+        // appears while typing and Enter sends what is typed (AutoGrow is Sizing in MudBlazor 9).
+        __builder.AddComponentParameter(6, "Immediate", true);
         __builder.AddComponentParameter(7, "Lines", 1);
         __builder.AddComponentParameter(8, "Sizing", InputSizing.Auto);
         __builder.AddComponentParameter(9, "MaxLines", 5);
