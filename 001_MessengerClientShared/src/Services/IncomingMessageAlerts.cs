@@ -171,7 +171,7 @@ public sealed class IncomingMessageAlerts : IDisposable
             : OpenConversation(_navigation.Uri);
 
         _ = _attention.HandleAsync(
-            IncomingMessageSource.SignalR,
+            IncomingMessageSource.Realtime,
             message,
             userId,
             visibleConversation,

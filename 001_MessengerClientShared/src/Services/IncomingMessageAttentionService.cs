@@ -127,7 +127,7 @@ public sealed class IncomingMessageAttentionService
             senderName,
             message.Type,
             message.Content,
-            isMention ? MessageNotificationKind.Mention : MessageNotificationKind.Regular,
+            isMention ? MessageNotificationKind.Mention : MessageNotificationKind.Message,
             message.ContentType);
         // A caller-given route overrides the URL built from the conversation.
         if (route is not null)
