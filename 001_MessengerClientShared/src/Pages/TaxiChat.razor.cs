@@ -18,6 +18,6 @@ public partial class TaxiChat
     void Close()
     {
         // Возврат по истории экранов, иначе — на главный экран такси.
-        RouteTransitions.NavigateBack(Navigation, "/taxi", fallbackReplace: false);
+        RouteTransitions.NavigateBack(Navigation, "/taxi", replaceHistoryEntry: false);
     }
 }
