@@ -94,6 +94,10 @@ public sealed class TaxiClient(HttpClient http)
         return await response.Content.ReadFromJsonAsync<TaxiOrderDto>(Json, ct);
     }
 
+    /// <summary>The ride chat of an order: its conversation and whether this user may write.</summary>
+    public Task<TaxiChatSessionDto?> ChatSessionAsync(Guid orderId, CancellationToken ct = default) =>
+        http.GetFromJsonAsync<TaxiChatSessionDto>($"taxi/v1/orders/{orderId}/chat", Json, ct);
+
     /// <summary>
     /// Page numbers start at 1. A null body yields an empty page for the requested number with no
     /// further pages, so paging loops stop.

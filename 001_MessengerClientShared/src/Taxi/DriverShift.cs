@@ -168,7 +168,7 @@ public sealed class DriverShift
         try
         {
             var sample = await locations.GetCurrentAsync(ct);
-            return (sample.Latitude, sample.Longitude);
+            return (sample?.Latitude, sample?.Longitude);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
