@@ -1,0 +1,56 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Microsoft.JSInterop;
+
+namespace Messenger.Client.Tests;
+
+/// <summary>Answers HTTP requests from a function, recording each request path.</summary>
+public sealed class RouteHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    public List<string> Paths { get; } = [];
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        Paths.Add(request.RequestUri!.AbsolutePath);
+        return Task.FromResult(answer(request));
+    }
+
+    public static HttpResponseMessage Json(object body, HttpStatusCode status = HttpStatusCode.OK) =>
+        new(status)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(body, JsonSerializerOptions.Web), Encoding.UTF8,
+                "application/json")
+        };
+}
+
+/// <summary>A JS runtime with only localStorage, kept in a dictionary.</summary>
+public sealed class LocalStorageJs : IJSRuntime
+{
+    public Dictionary<string, string> Items { get; } = [];
+
+    public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
+        InvokeAsync<TValue>(identifier, CancellationToken.None, args);
+
+    public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args)
+    {
+        var key = (string)args![0]!;
+        object? result = null;
+        switch (identifier)
+        {
+            case "localStorage.getItem": result = Items.GetValueOrDefault(key); break;
+            case "localStorage.setItem": Items[key] = (string)args[1]!; break;
+            case "localStorage.removeItem": Items.Remove(key); break;
+            default: throw new InvalidOperationException(identifier);
+        }
+        return ValueTask.FromResult((TValue)result!);
+    }
+}
+
+public static class Tokens
+{
+    /// <summary>An unsigned JWT with this payload; the client only reads payloads.</summary>
+    public static string Jwt(object payload) =>
+        "e30." + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload)).TrimEnd('=')
+            .Replace('+', '-').Replace('/', '_') + ".sig";
+}
