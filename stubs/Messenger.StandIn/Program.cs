@@ -18,7 +18,9 @@ app.MapLegal();
 app.MapChat();
 app.MapHub<ChatHub>("/hubs/chat");
 
-// Hosting of the Blazor WebAssembly client goes here (UseBlazorFrameworkFiles, UseStaticFiles,
-// MapFallbackToFile("index.html")).
+// The published Blazor WebAssembly client, on the same origin as the API.
+app.UseBlazorFrameworkFiles();
+app.UseStaticFiles();
+app.MapFallbackToFile("index.html");
 
 app.Run();
