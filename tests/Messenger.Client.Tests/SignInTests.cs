@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using System.Net.Http.Json;
 using Messenger.Client.Core;
 using Messenger.Client.Shared.Auth;
 using Messenger.Client.Shared.Legal;

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Messenger.Contracts;
 
 namespace Messenger.Client.Shared.Legal;
@@ -19,14 +20,14 @@ public sealed class AgreementRequiredHandler(AgreementGateSignal signal) : Deleg
         if (response.IsSuccessStatusCode || path.StartsWith("/auth/") || path.StartsWith("/legal/")
             || response.Content.Headers.ContentType?.MediaType != "application/json")
             return response;
-        // Buffered so the caller can still read the body after it was inspected here.
-        await response.Content.LoadIntoBufferAsync(cancellationToken);
+        // Read as a buffered copy, so the caller can still read the body after it was inspected here.
+        var body = await response.Content.ReadAsByteArrayAsync(cancellationToken);
         try
         {
-            var error = await response.Content.ReadFromJsonAsync<AuthErrorResponse>(cancellationToken);
+            var error = JsonSerializer.Deserialize<AuthErrorResponse>(body, JsonSerializerOptions.Web);
             if (error?.Error == NotAccepted) signal.Raise(error.RequiredVersion);
         }
-        catch (System.Text.Json.JsonException) { }
+        catch (JsonException) { }
         return response;
     }
 }

@@ -3,7 +3,7 @@ using Messenger.Client.Shared.Chat;
 using Messenger.Client.Shared.Services;
 using Messenger.Contracts;
 
-namespace Messenger.Client.Shared.Tests;
+namespace Messenger.Client.Tests;
 
 public class ChatListTests
 {
