@@ -11,9 +11,11 @@ var builder = WebAssemblyHostBuilder.CreateDefault(args);
 builder.RootComponents.Add<App>("#app");
 builder.RootComponents.Add<HeadOutlet>("head::after");
 
-// The API lives on the origin that serves this client, so cookies and relative paths agree.
-var apiBase = new Uri(builder.HostEnvironment.BaseAddress);
-builder.Configuration["Api:BaseUrl"] = apiBase.GetLeftPart(UriPartial.Authority);
+// Api:BaseUrl empty means the API lives on the origin that serves this client, so the refresh
+// cookie and the root-relative paths agree. Home reads the same setting.
+if (string.IsNullOrEmpty(builder.Configuration["Api:BaseUrl"]))
+    builder.Configuration["Api:BaseUrl"] = new Uri(builder.HostEnvironment.BaseAddress).GetLeftPart(UriPartial.Authority);
+var apiBase = new Uri(builder.Configuration["Api:BaseUrl"]!);
 
 builder.Services.AddMudServices();
 builder.Services.AddAuthorizationCore();
@@ -28,6 +30,8 @@ builder.Services.AddScoped<ITelegramAuthLauncher, UnsupportedTelegramAuthLaunche
 builder.Services.AddScoped<IAppUpdateService, UnsupportedAppUpdateService>();
 builder.Services.AddScoped<IBackgroundConnection, UnsupportedBackgroundConnection>();
 builder.Services.AddScoped<IStartupLocationShare, UnsupportedStartupLocationShare>();
+builder.Services.AddScoped<IChatLocationService, BrowserChatLocationService>();
+builder.Services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
 builder.Services.AddScoped<ICallDeviceControls, UnsupportedCallDeviceControls>();
 builder.Services.AddScoped<ISystemNotificationService, SystemNotificationService>();
 builder.Services.AddScoped<IAppBadgeService, BrowserAppBadgeService>();

@@ -21,6 +21,19 @@
         if (target) target.scrollIntoView({ block: "start", behavior: "smooth" });
     };
 
+    // The current position as {latitude, longitude, accuracy, timestamp}, or null when denied,
+    // unavailable or timed out.
+    window.tgLocation = {
+        getCurrent: function () {
+            return new Promise(function (resolve) {
+                if (!navigator.geolocation) return resolve(null);
+                navigator.geolocation.getCurrentPosition(function (p) {
+                    resolve({ latitude: p.coords.latitude, longitude: p.coords.longitude, accuracy: p.coords.accuracy, timestamp: p.timestamp });
+                }, function () { resolve(null); }, { enableHighAccuracy: true, timeout: 15000, maximumAge: 30000 });
+            });
+        }
+    };
+
     // Passkey sign-in is a sign-in service that is not rebuilt here (see the README): this plain
     // stand-in offers no passkey autofill, so the login page shows its other methods.
     window.tgPasskey = {
