@@ -1,6 +1,7 @@
 // Part of the messenger stand-in server. Replaces the real server's user-agreement service
 // (status, acceptance; the gate itself is Access.RequireUser) and its download files, which
-// here are placeholders. POST /stand-in/agreement changes the required edition at run time.
+// here are placeholders. POST /stand-in/agreement changes the required edition at run time;
+// DELETE /stand-in/agreement/{phone} forgets a user's consent, as for an account that predates it.
 using System.Text;
 using Messenger.Contracts.Legal;
 
@@ -36,6 +37,16 @@ public static class Legal
         {
             lock (store.Gate) store.RequiredVersion = request.Version;
             return Results.NoContent();
+        });
+        app.MapDelete("/stand-in/agreement/{phone}", (string phone, Store store) =>
+        {
+            lock (store.Gate)
+            {
+                var user = store.FindByPhone(phone);
+                if (user is null) return Results.NotFound();
+                user.AgreementVersion = null;
+                return Results.NoContent();
+            }
         });
 
         app.MapGet("/downloads/{file}", (string file) => file is "messenger.apk" or "messenger-setup.exe"
