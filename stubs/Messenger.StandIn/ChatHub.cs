@@ -24,7 +24,8 @@ public sealed class ChatHub(Store store, Push push) : Hub
 
     public override Task OnDisconnectedAsync(Exception? exception) => Presence(-1);
 
-    /// <summary>Tells users who share a chat when this user's first connection opens or last one closes.</summary>
+    /// <summary>Tells users who share a chat when this user's first connection opens or last one closes;
+    /// a new connection hears which of them are online.</summary>
     private Task Presence(int delta)
     {
         var outbox = new Outbox();
@@ -32,10 +33,13 @@ public sealed class ChatHub(Store store, Push push) : Hub
         {
             var count = store.Connections.GetValueOrDefault(Me) + delta;
             store.Connections[Me] = count;
+            var peers = store.ConversationsOf(Me).SelectMany(c => c.Members).Select(m => m.UserId)
+                .Where(id => id != Me).Distinct().ToList();
             if (count == (delta > 0 ? 1 : 0))
-                foreach (var peer in store.ConversationsOf(Me).SelectMany(c => c.Members).Select(m => m.UserId)
-                             .Where(id => id != Me).Distinct())
-                    outbox.Add(peer, "PresenceChanged", Me, delta > 0);
+                foreach (var peer in peers) outbox.Add(peer, "PresenceChanged", Me, delta > 0);
+            if (delta > 0)
+                foreach (var peer in peers.Where(p => store.Connections.GetValueOrDefault(p) > 0))
+                    outbox.Add(Me, "PresenceChanged", peer, true);
         }
         return push.Send(outbox);
     }
@@ -84,13 +88,12 @@ public sealed class ChatHub(Store store, Push push) : Hub
                     : replyToId is { } parent ? new MessageRelationDto("reply", parent, null) : null,
             };
             conversation.Messages.Add(message);
-            if (threadRootId is not null)
-            {
-                store.Touch(conversation, message, root!);
-                Store.MessageToMembers(conversation, root!, "MessageEdited", outbox);
-            }
+            if (threadRootId is not null) store.Touch(conversation, message, root!);
             else store.Touch(conversation, message);
             Store.MessageToMembers(conversation, message, "ReceiveMessage", outbox);
+            // The root's summary follows the reply, so a client that counted the reply on arrival
+            // ends with the server's count.
+            if (threadRootId is not null) Store.MessageToMembers(conversation, root!, "MessageEdited", outbox);
             store.Changed(conversation, outbox);
             sent = Store.ToDto(conversation, message, Me);
         }

@@ -172,17 +172,28 @@ public sealed class ChatTimeline
         // Stale ids are removed before the fresh items are merged, so a message that left the
         // range cannot survive the merge.
         foreach (var id in stale) _messages.RemoveAll(x => x.Id == id);
-        foreach (var message in fresh) if (!Replace(message)) _messages.Add(message);
+        // Thread replies stay out of the main list, as in Load, and only update their roots.
+        var replies = new List<MessageDto>();
+        foreach (var message in fresh)
+            if (SkipThreadReply(message)) replies.Add(message);
+            else if (!Replace(message)) _messages.Add(message);
         Sort(_messages);
+        ReconcileThreadSummaries(replies);
         return stale;
     }
 
     public MessageDto? AddThreadReply(Guid rootId, MessageDto reply)
     {
-        if (ThreadRoot?.Id == rootId && !_threadReplies.Exists(x => x.Id == reply.Id))
+        if (ThreadRoot?.Id == rootId)
         {
-            _threadReplies.Add(reply);
-            Sort(_threadReplies);
+            // A reply already shown is swapped for its newer form (an edit); a new one is added.
+            var held = _threadReplies.FindIndex(x => x.Id == reply.Id);
+            if (held >= 0) _threadReplies[held] = reply;
+            else
+            {
+                _threadReplies.Add(reply);
+                Sort(_threadReplies);
+            }
         }
         // The set records every reply already counted, so an echo of one already held by a load,
         // page or delta returns null and does not raise the count again.
