@@ -24,8 +24,7 @@ public sealed class ChatHub(Store store, Push push) : Hub
 
     public override Task OnDisconnectedAsync(Exception? exception) => Presence(-1);
 
-    /// <summary>Tells users who share a chat when this user's first connection opens or last one closes;
-    /// a new connection hears which of them are online.</summary>
+    /// <summary>Tells users who share a chat when this user's first connection opens or last one closes.</summary>
     private Task Presence(int delta)
     {
         var outbox = new Outbox();
@@ -33,23 +32,27 @@ public sealed class ChatHub(Store store, Push push) : Hub
         {
             var count = store.Connections.GetValueOrDefault(Me) + delta;
             store.Connections[Me] = count;
-            var peers = store.ConversationsOf(Me).SelectMany(c => c.Members).Select(m => m.UserId)
-                .Where(id => id != Me).Distinct().ToList();
             if (count == (delta > 0 ? 1 : 0))
-                foreach (var peer in peers) outbox.Add(peer, "PresenceChanged", Me, delta > 0);
-            if (delta > 0)
-                foreach (var peer in peers.Where(p => store.Connections.GetValueOrDefault(p) > 0))
-                    outbox.Add(Me, "PresenceChanged", peer, true);
+                foreach (var peer in store.ConversationsOf(Me).SelectMany(c => c.Members).Select(m => m.UserId)
+                             .Where(id => id != Me).Distinct())
+                    outbox.Add(peer, "PresenceChanged", Me, delta > 0);
         }
         return push.Send(outbox);
     }
 
-    /// <summary>Events go to every member's connections, so joining only checks membership.</summary>
-    public void JoinConversation(Guid conversationId)
+    /// <summary>Events go to every member's connections, so joining only checks membership; the
+    /// caller then hears which of the other members are online.</summary>
+    public async Task JoinConversation(Guid conversationId)
     {
+        List<Guid> online;
         lock (store.Gate)
-            if (store.Conversations.GetValueOrDefault(conversationId)?.Member(Me) is null)
-                throw new HubException("not_a_member");
+        {
+            var conversation = store.Conversations.GetValueOrDefault(conversationId);
+            if (conversation?.Member(Me) is null) throw new HubException("not_a_member");
+            online = conversation.Members.Select(m => m.UserId)
+                .Where(id => id != Me && store.Connections.GetValueOrDefault(id) > 0).ToList();
+        }
+        foreach (var userId in online) await Clients.Caller.SendAsync("PresenceChanged", userId, true);
     }
 
     public void LeaveConversation(Guid conversationId)
