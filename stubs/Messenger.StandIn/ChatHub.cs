@@ -40,12 +40,19 @@ public sealed class ChatHub(Store store, Push push) : Hub
         return push.Send(outbox);
     }
 
-    /// <summary>Events go to every member's connections, so joining only checks membership.</summary>
-    public void JoinConversation(Guid conversationId)
+    /// <summary>Events go to every member's connections, so joining only checks membership; the
+    /// caller then hears which of the other members are online.</summary>
+    public async Task JoinConversation(Guid conversationId)
     {
+        List<Guid> online;
         lock (store.Gate)
-            if (store.Conversations.GetValueOrDefault(conversationId)?.Member(Me) is null)
-                throw new HubException("not_a_member");
+        {
+            var conversation = store.Conversations.GetValueOrDefault(conversationId);
+            if (conversation?.Member(Me) is null) throw new HubException("not_a_member");
+            online = conversation.Members.Select(m => m.UserId)
+                .Where(id => id != Me && store.Connections.GetValueOrDefault(id) > 0).ToList();
+        }
+        foreach (var userId in online) await Clients.Caller.SendAsync("PresenceChanged", userId, true);
     }
 
     public void LeaveConversation(Guid conversationId)
@@ -84,13 +91,12 @@ public sealed class ChatHub(Store store, Push push) : Hub
                     : replyToId is { } parent ? new MessageRelationDto("reply", parent, null) : null,
             };
             conversation.Messages.Add(message);
-            if (threadRootId is not null)
-            {
-                store.Touch(conversation, message, root!);
-                Store.MessageToMembers(conversation, root!, "MessageEdited", outbox);
-            }
+            if (threadRootId is not null) store.Touch(conversation, message, root!);
             else store.Touch(conversation, message);
             Store.MessageToMembers(conversation, message, "ReceiveMessage", outbox);
+            // The root's summary follows the reply, so a client that counted the reply on arrival
+            // ends with the server's count.
+            if (threadRootId is not null) Store.MessageToMembers(conversation, root!, "MessageEdited", outbox);
             store.Changed(conversation, outbox);
             sent = Store.ToDto(conversation, message, Me);
         }
