@@ -106,7 +106,7 @@ public class LoginTests : IAsyncLifetime
         login.WaitForAssertion(() => Click(login, "Продолжить через WhatsApp"));
 
         // The status poll answers code_sent after one 2 s tick.
-        login.WaitForAssertion(() => Assert.Contains("Введите код", login.Markup), TimeSpan.FromSeconds(10));
+        login.WaitForAssertion(() => Assert.Contains("Введите код", login.Markup));
         Assert.Contains("+996 *** **123", login.Markup);
         login.Find(".code-field input").Input("00000");
         Click(login, "Войти");

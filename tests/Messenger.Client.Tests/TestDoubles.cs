@@ -54,3 +54,10 @@ public static class Tokens
         "e30." + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(payload)).TrimEnd('=')
             .Replace('+', '-').Replace('/', '_') + ".sig";
 }
+
+public static class BunitSettings
+{
+    /// <summary>Rendering waits get room for a loaded machine (CI builds beside the tests).</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    public static void Init() => Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+}

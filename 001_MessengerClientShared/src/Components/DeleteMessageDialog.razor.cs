@@ -20,19 +20,7 @@ public class DeleteMessageDialog : ComponentBase
     [Parameter, EditorRequired] public MessageDto Message { get; set; } = default!;
 
     /// <summary>Human label for the message kind.</summary>
-    private string Kind => Message.Type switch
-    {
-        "Voice" => "Голосовое сообщение",
-        "File" => MediaKinds.Of(Message.ContentType) switch
-        {
-            MediaKind.Image => "Фото",
-            MediaKind.Video => "Видео",
-            _ => "Файл",
-        },
-        "Call" => "Звонок",
-        "Location" => "Геопозиция",
-        _ => "Сообщение",
-    };
+    private string Kind => MessagePresentation.Kind(Message.Type, Message.ContentType) ?? "Сообщение";
 
     /// <summary>Files show their name, other messages their body; voice, calls and locations get no preview. Long text is cut to 120 characters.</summary>
     private string? Preview

@@ -424,7 +424,10 @@ namespace Messenger.Client.Shared.Pages
         /// </summary>
         private async Task StartDirect(UserDto target)
         {
-            var resp = await Http.PostAsync($"{ApiBase}/chats/direct/{target.Id}", null);
+            // Offline, the request throws: the existing helper tells that apart from a rejection.
+            HttpResponseMessage resp;
+            try { resp = await Http.PostAsync($"{ApiBase}/chats/direct/{target.Id}", null); }
+            catch (HttpRequestException e) { ShowOnlineActionUnavailable("Не удалось начать чат", e); return; }
             if (!resp.IsSuccessStatusCode) { Snackbar.Add("Не удалось начать чат", Severity.Error); return; }
             var created = await resp.Content.ReadFromJsonAsync<StartDirectResponse>();
             if (created is null) { Snackbar.Add("Не удалось начать чат", Severity.Error); return; }
@@ -437,7 +440,9 @@ namespace Messenger.Client.Shared.Pages
 
         private async Task CreateGroup()
         {
-            var resp = await Http.PostAsync($"{ApiBase}/chats/group", null);
+            HttpResponseMessage resp;
+            try { resp = await Http.PostAsync($"{ApiBase}/chats/group", null); }
+            catch (HttpRequestException e) { ShowOnlineActionUnavailable("Не удалось создать группу", e); return; }
             if (!resp.IsSuccessStatusCode) { Snackbar.Add("Не удалось создать группу", Severity.Error); return; }
             var newGroup = await resp.Content.ReadFromJsonAsync<CreatedConversationDto>();
             if (_list is not null) await _list.ReloadAsync();

@@ -77,6 +77,8 @@ public sealed class BrowserClientCache(IJSRuntime js) : IClientCache
     /// <summary>Removes every user's entries, not just the current one's.</summary>
     public async Task ClearAsync()
     {
+        // No user until the next InitAsync, so a write still in flight cannot bring entries back.
+        _prefix = null;
         _memory.Clear();
         await js.InvokeVoidAsync("messengerCache.clear", Root);
     }

@@ -54,17 +54,6 @@ public static class IncomingMessageNotification
     }
 
     /// <summary>Text shows as written; other kinds get a label, as in the delete dialog.</summary>
-    private static string Label(string messageType, string content, string? contentType) => messageType switch
-    {
-        "Voice" => "Голосовое сообщение",
-        "File" => MediaKinds.Of(contentType) switch
-        {
-            MediaKind.Image => "Фото",
-            MediaKind.Video => "Видео",
-            _ => "Файл",
-        },
-        "Call" => "Звонок",
-        "Location" => "Геопозиция",
-        _ => content,
-    };
+    private static string Label(string messageType, string content, string? contentType) =>
+        MessagePresentation.Kind(messageType, contentType) ?? content;
 }
