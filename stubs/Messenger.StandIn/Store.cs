@@ -64,6 +64,8 @@ public sealed class Message
     public required Guid ClientMessageId { get; init; }
     public required long Seq { get; init; }
     public required string Content { get; set; }
+    /// <summary>"Text", or the kind a media, voice or location message carries.</summary>
+    public string Type { get; init; } = "Text";
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? EditedAt { get; set; }
     public DateTimeOffset? DeletedAt { get; set; }
@@ -128,7 +130,7 @@ public sealed class Store(IConfiguration config)
             : c.Title is { } set ? (set, false)
             : (others.Count == 0 ? "Новая группа" : string.Join(", ", others), true);
         return new ConversationSummaryDto(c.Id, c.Type, title, last?.Content, last?.CreatedAt, unread, other,
-            IsTitleGenerated: generated, LastMessageType: last is null ? null : "Text");
+            IsTitleGenerated: generated, LastMessageType: last?.Type);
     }
 
     public static MessageDto ToDto(Conversation c, Message m, Guid viewer)
@@ -137,7 +139,7 @@ public sealed class Store(IConfiguration config)
         var thread = replies.Count == 0 ? null
             : new ThreadSummaryDto(replies.Count, replies.Max(r => r.CreatedAt), replies.Any(r => r.SenderId == viewer));
         var reactions = m.Reactions.Select(r => new ReactionDto(m.Id, r.Emoji, r.Users.Count, r.Users.Contains(viewer))).ToList();
-        return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, "Text", null, null, m.EditedAt,
+        return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, m.Type, null, null, m.EditedAt,
             DeletedAt: m.DeletedAt, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread));
     }
 
