@@ -6,7 +6,7 @@ namespace Messenger.Client.Shared.Services;
 /// <summary>
 /// Owns the notification clear policy. A conversation notification is
 /// closed once when its unread state becomes zero; it is reconciled against
-/// queried unread counts and sync updates.
+/// queried unread counts, live chat list changes and sync updates.
 /// </summary>
 public sealed class NotificationLifecycleService : IDisposable
 {
@@ -45,6 +45,7 @@ public sealed class NotificationLifecycleService : IDisposable
 
         _started = true;
         _chat.FullyReadChanged += OnFullyReadChanged;
+        _chat.ConversationChanged += OnConversationChanged;
         _sync.ConversationSynced += OnConversationSynced;
         _sync.ConversationLeft += OnConversationLeft;
     }
@@ -83,6 +84,9 @@ public sealed class NotificationLifecycleService : IDisposable
     }
 
     private void OnFullyReadChanged(FullyReadMarkerDto marker) => CloseOnce(marker.ConversationId);
+
+    /// <summary>A chat's fresh unread count, pushed live as the chat list row changes.</summary>
+    private void OnConversationChanged(ConversationSummaryDto summary) => Reconcile([summary]);
 
     private void OnConversationSynced(SyncConversationDto conversation)
     {
@@ -150,6 +154,7 @@ public sealed class NotificationLifecycleService : IDisposable
         }
 
         _chat.FullyReadChanged -= OnFullyReadChanged;
+        _chat.ConversationChanged -= OnConversationChanged;
         _sync.ConversationSynced -= OnConversationSynced;
         _sync.ConversationLeft -= OnConversationLeft;
         _started = false;
