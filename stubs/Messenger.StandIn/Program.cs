@@ -17,6 +17,8 @@ app.MapAuth();
 app.MapLegal();
 app.MapChat();
 app.MapHub<ChatHub>("/hubs/chat");
+app.UseWebSockets();
+app.MapRoom();
 
 // The published Blazor WebAssembly client, on the same origin as the API.
 app.UseBlazorFrameworkFiles();

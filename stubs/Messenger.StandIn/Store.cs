@@ -101,6 +101,8 @@ public sealed class Store(IConfiguration config)
     public Dictionary<(Guid User, Guid Conversation, string Type), AccountDataEntry> ConversationData { get; } = [];
     /// <summary>Open hub connections per user, for presence.</summary>
     public Dictionary<Guid, int> Connections { get; } = [];
+    /// <summary>Group call rooms by conversation: who is in each (Room.cs).</summary>
+    public Dictionary<Guid, Dictionary<string, RoomPeer>> Rooms { get; } = [];
 
     public long Bump() => ++Version;
 
