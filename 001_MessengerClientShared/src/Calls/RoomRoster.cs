@@ -21,6 +21,7 @@ public sealed class RoomRoster
 		[.. _participants.Values
 			.OrderByDescending(x => x.IsSharingScreen)
 			.ThenByDescending(x => x.IsSelf ? 0 : x.LastSpokeAt)
+			.ThenBy(x => x.IsSelf)
 			.ThenBy(x => x.Order)];
 
 	public RoomParticipant? Find(string identity) => _participants.GetValueOrDefault(identity);
