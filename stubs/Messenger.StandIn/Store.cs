@@ -66,6 +66,8 @@ public sealed class Message
     public required string Content { get; set; }
     /// <summary>"Text", or the kind a media, voice or location message carries.</summary>
     public string Type { get; init; } = "Text";
+    /// <summary>A location message's point; a live one moves and stops (Location.cs).</summary>
+    public LocationMessageDto? Location { get; set; }
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? EditedAt { get; set; }
     public DateTimeOffset? DeletedAt { get; set; }
@@ -140,7 +142,7 @@ public sealed class Store(IConfiguration config)
             : new ThreadSummaryDto(replies.Count, replies.Max(r => r.CreatedAt), replies.Any(r => r.SenderId == viewer));
         var reactions = m.Reactions.Select(r => new ReactionDto(m.Id, r.Emoji, r.Users.Count, r.Users.Contains(viewer))).ToList();
         return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, m.Type, null, null, m.EditedAt,
-            DeletedAt: m.DeletedAt, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread));
+            DeletedAt: m.DeletedAt, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread), Location: m.Location);
     }
 
     /// <summary>Queues ConversationChanged for every member, each with their own summary.</summary>
