@@ -154,6 +154,10 @@ public sealed class LiveLocationShareService : IAsyncDisposable
                 }
             }
         }
+        catch (OperationCanceledException) when (session.Cancellation.IsCancellationRequested)
+        {
+            // Stopped or disposed while waiting for the next tick: the share ends, not fails.
+        }
         finally
         {
             bool refresh;
