@@ -16,6 +16,7 @@ app.Use(Tokens.Authenticate);
 app.MapAuth();
 app.MapLegal();
 app.MapChat();
+app.MapLocation();
 app.MapHub<ChatHub>("/hubs/chat");
 app.UseWebSockets();
 app.MapRoom();
