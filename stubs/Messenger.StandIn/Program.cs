@@ -9,6 +9,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton<Store>();
 builder.Services.AddSingleton<Tokens>();
 builder.Services.AddSingleton<Push>();
+builder.Services.AddSingleton<MediaState>();
 builder.Services.AddSignalR();
 var app = builder.Build();
 
@@ -16,6 +17,7 @@ app.Use(Tokens.Authenticate);
 app.MapAuth();
 app.MapLegal();
 app.MapChat();
+app.MapMedia();
 app.MapHub<ChatHub>("/hubs/chat");
 
 // The published Blazor WebAssembly client, on the same origin as the API.

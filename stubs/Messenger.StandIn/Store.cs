@@ -66,6 +66,8 @@ public sealed class Message
     public required string Content { get; set; }
     /// <summary>"Text", or the kind a media, voice or location message carries.</summary>
     public string Type { get; init; } = "Text";
+    /// <summary>The uploaded file of a "File" or "Voice" message (Media.cs).</summary>
+    public StoredFile? File { get; init; }
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? EditedAt { get; set; }
     public DateTimeOffset? DeletedAt { get; set; }
@@ -139,8 +141,8 @@ public sealed class Store(IConfiguration config)
         var thread = replies.Count == 0 ? null
             : new ThreadSummaryDto(replies.Count, replies.Max(r => r.CreatedAt), replies.Any(r => r.SenderId == viewer));
         var reactions = m.Reactions.Select(r => new ReactionDto(m.Id, r.Emoji, r.Users.Count, r.Users.Contains(viewer))).ToList();
-        return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, m.Type, null, null, m.EditedAt,
-            DeletedAt: m.DeletedAt, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread));
+        return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, m.Type, m.File?.Name, m.File?.Bytes.LongLength, m.EditedAt,
+            m.File?.ContentType, DeletedAt: m.DeletedAt, Media: m.File?.Media, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread));
     }
 
     /// <summary>Queues ConversationChanged for every member, each with their own summary.</summary>
