@@ -25,6 +25,7 @@ builder.Services.AddScoped<BrowserTokenStore>();
 builder.Services.AddScoped<ITokenStore>(sp => sp.GetRequiredService<BrowserTokenStore>());
 builder.Services.AddScoped<IAccessTokenAccessor>(sp => sp.GetRequiredService<BrowserTokenStore>());
 builder.Services.AddScoped<IExternalUriLauncher, BrowserExternalUriLauncher>();
+builder.Services.AddScoped<IAttachmentSaver, BrowserAttachmentSaver>();
 builder.Services.AddScoped<IPasskeyAuthLauncher, UnsupportedPasskeyAuthLauncher>();
 builder.Services.AddScoped<ITelegramAuthLauncher, UnsupportedTelegramAuthLauncher>();
 builder.Services.AddScoped<IAppUpdateService, UnsupportedAppUpdateService>();

@@ -111,12 +111,12 @@ public static class Media
             {
                 if (Session(media, uploadId, context) is not { } session) return Results.NotFound();
                 context.Response.Headers[UploadHeaders.Offset] = session.Received.Length.ToString();
-                if (!long.TryParse(context.Request.Headers[UploadHeaders.Offset], out var offset) || offset != session.Received.Length
-                    || session.Message is not null) return Results.Conflict();
+                if (!long.TryParse(context.Request.Headers[UploadHeaders.Offset], out var offset) || offset != session.Received.Length)
+                    return Results.Conflict();
                 if (offset + body.Length > session.Request.Size) return Results.BadRequest();
                 body.WriteTo(session.Received);
                 context.Response.Headers[UploadHeaders.Offset] = session.Received.Length.ToString();
-                if (session.Received.Length == session.Request.Size
+                if (session.Message is null && session.Received.Length == session.Request.Size
                     && store.Conversations.GetValueOrDefault(session.ConversationId) is { } conversation)
                     session.Message = Complete(store, conversation, session, outbox);
                 result = Dto(session);

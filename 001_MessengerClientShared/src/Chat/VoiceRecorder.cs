@@ -58,13 +58,16 @@ public sealed class VoiceRecorder(IJSRuntime js) : IAsyncDisposable
         catch (JSException) { return null; }
         catch (JSDisconnectedException) { return null; }
 
-        var base64 = clip.TryGetProperty("base64", out var b) ? b.GetString() : null;
+        // A null or malformed report counts as no recording; a field of another kind as missing.
+        if (clip.ValueKind != JsonValueKind.Object)
+            return null;
+        var base64 = Field(clip, "base64", JsonValueKind.String)?.GetString();
         if (string.IsNullOrEmpty(base64))
             return null;
 
-        var mime = clip.TryGetProperty("mime", out var m) ? m.GetString() ?? "audio/webm" : "audio/webm";
+        var mime = Field(clip, "mime", JsonValueKind.String)?.GetString() ?? "audio/webm";
         // Длительность берётся из отчёта записи; если её нет — со счётчика таймера.
-        var reported = clip.TryGetProperty("durationMs", out var d) ? d.GetDouble() : 0;
+        var reported = Field(clip, "durationMs", JsonValueKind.Number)?.GetDouble() ?? 0;
         // Rounded to whole seconds, e.g. 2600 ms gives 3 s; a missing or zero report falls back to
         // the counter.
         var duration = reported > 0 ? (int)Math.Round(reported / 1000.0) : counted;
@@ -83,6 +86,9 @@ public sealed class VoiceRecorder(IJSRuntime js) : IAsyncDisposable
             Math.Max(1, duration),
             Messenger.Contracts.Waveform.Downsample(Peaks(clip), 56));
     }
+
+    private static JsonElement? Field(JsonElement clip, string name, JsonValueKind kind) =>
+        clip.TryGetProperty(name, out var value) && value.ValueKind == kind ? value : null;
 
     /// <summary>Форма волны из пиков, снятых во время записи.</summary>
     private static IReadOnlyList<double> Peaks(JsonElement clip)
