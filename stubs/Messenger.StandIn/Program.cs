@@ -9,6 +9,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton<Store>();
 builder.Services.AddSingleton<Tokens>();
 builder.Services.AddSingleton<Push>();
+builder.Services.AddSingleton<MediaState>();
 builder.Services.AddSignalR();
 var app = builder.Build();
 
@@ -17,6 +18,7 @@ app.MapAuth();
 app.MapLegal();
 app.MapChat();
 app.MapLocation();
+app.MapMedia();
 app.MapHub<ChatHub>("/hubs/chat");
 app.UseWebSockets();
 app.MapRoom();

@@ -68,6 +68,8 @@ public sealed class Message
     public string Type { get; init; } = "Text";
     /// <summary>A location message's point; a live one moves and stops (Location.cs).</summary>
     public LocationMessageDto? Location { get; set; }
+    /// <summary>The uploaded file of a "File" or "Voice" message (Media.cs).</summary>
+    public StoredFile? File { get; init; }
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? EditedAt { get; set; }
     public DateTimeOffset? DeletedAt { get; set; }
@@ -143,8 +145,9 @@ public sealed class Store(IConfiguration config)
         var thread = replies.Count == 0 ? null
             : new ThreadSummaryDto(replies.Count, replies.Max(r => r.CreatedAt), replies.Any(r => r.SenderId == viewer));
         var reactions = m.Reactions.Select(r => new ReactionDto(m.Id, r.Emoji, r.Users.Count, r.Users.Contains(viewer))).ToList();
-        return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, m.Type, null, null, m.EditedAt,
-            DeletedAt: m.DeletedAt, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread), Location: m.Location);
+        return new MessageDto(m.Id, c.Id, m.SenderId, m.Seq, m.Content, m.CreatedAt, m.Type, m.File?.Name, m.File?.Bytes.LongLength, m.EditedAt,
+            m.File?.ContentType, DeletedAt: m.DeletedAt, Media: m.File?.Media, Relation: m.Relation, Aggregations: new MessageAggregationsDto(reactions, thread),
+            Location: m.Location);
     }
 
     /// <summary>Queues ConversationChanged for every member, each with their own summary.</summary>

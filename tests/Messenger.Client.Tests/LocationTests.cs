@@ -35,6 +35,7 @@ public class LocationTests : IAsyncLifetime
         Services.AddSingleton<IClientCache, BrowserClientCache>();
         Services.AddScoped<IChatLocationService, Here>();
         Services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
+        Services.AddScoped<IAttachmentSaver, BrowserAttachmentSaver>();
     }
 
     private static MessageDto Located(Guid sender, long seq, LocationMessageDto location) =>
