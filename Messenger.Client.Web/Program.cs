@@ -40,5 +40,7 @@ builder.Services.AddScoped<ISystemBars, NoSystemBars>();
 builder.Services.AddSingleton<IClientCache, BrowserClientCache>();
 builder.Services.AddScoped<IPushNotificationRegistration, UnsupportedPushNotificationRegistration>();
 builder.Services.AddScoped<IManagedDeviceCapability, UnsupportedManagedDeviceCapability>();
+builder.Services.AddScoped<IDriverShiftRuntime, UnsupportedDriverShiftRuntime>();
+builder.Services.AddScoped<ISignOutParticipant, Messenger.Client.Shared.Taxi.DriverShiftSignOut>();
 
 await builder.Build().RunAsync();

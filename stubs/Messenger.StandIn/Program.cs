@@ -16,6 +16,7 @@ app.Use(Tokens.Authenticate);
 app.MapAuth();
 app.MapLegal();
 app.MapChat();
+app.MapTaxi();
 app.MapHub<ChatHub>("/hubs/chat");
 
 // The published Blazor WebAssembly client, on the same origin as the API.
