@@ -80,10 +80,12 @@ public static class Taxi
         TaxiQueueBoardDto Board(Guid me) => new(queue.Id, "bishkek", "Бишкек", queue.Sequence, queue.Line.Select(Member).ToList(),
             queue.Line.Find(e => e.UserId == me) is { } mine ? Member(mine) : null, false);
 
+        // To the back of the line; a driver already on it keeps the time of its last heartbeat.
         void Requeue(Guid userId)
         {
+            var old = queue.Line.Find(e => e.UserId == userId);
             queue.Line.RemoveAll(e => e.UserId == userId);
-            queue.Line.Add(new Entry { UserId = userId, Ticket = ++queue.Tickets });
+            queue.Line.Add(new Entry { UserId = userId, Ticket = ++queue.Tickets, LastBeat = old?.LastBeat ?? DateTimeOffset.UtcNow });
             queue.Sequence++;
         }
 
