@@ -60,7 +60,6 @@ public static class Taxi
         public HashSet<Guid> Passed { get; } = [];
         public Guid? DriverUserId { get; set; }
         public Guid? ConversationId { get; set; }
-        public decimal? Fare { get; set; }
         public int? Rating { get; set; }
         public bool IsOpen => Open.Contains(State);
     }
@@ -384,9 +383,9 @@ public static class Taxi
         });
 
         // A milestone moves the ride on from the states listed; complete and driver-cancel put
-        // the driver back on the line.
+        // the driver back on the line. The fare sent with complete is not kept: nothing reads it back.
         void Step(string action, string[] from, string to, Action<Order> stamp) =>
-            api.MapPost($"/orders/{{id:guid}}/{action}", (Guid id, HttpContext context, CompleteTaxiOrderRequest? request) =>
+            api.MapPost($"/orders/{{id:guid}}/{action}", (Guid id, HttpContext context) =>
             {
                 var me = context.UserId();
                 lock (store.Gate)
@@ -399,7 +398,6 @@ public static class Taxi
                     if (!order.IsOpen)
                     {
                         order.ClosedAt = DateTimeOffset.UtcNow;
-                        order.Fare = request?.Fare;
                         Requeue(me);
                         Sweep();
                     }
