@@ -19,6 +19,7 @@ app.MapLegal();
 app.MapChat();
 app.MapLocation();
 app.MapMedia();
+app.MapTaxi();
 app.MapHub<ChatHub>("/hubs/chat");
 app.UseWebSockets();
 app.MapRoom();
