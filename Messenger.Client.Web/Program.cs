@@ -33,6 +33,7 @@ builder.Services.AddScoped<IStartupLocationShare, UnsupportedStartupLocationShar
 builder.Services.AddScoped<IChatLocationService, BrowserChatLocationService>();
 builder.Services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
 builder.Services.AddScoped<ICallDeviceControls, UnsupportedCallDeviceControls>();
+builder.Services.AddSingleton<ICallCapability>(new CallCapability(true));
 builder.Services.AddScoped<ISystemNotificationService, SystemNotificationService>();
 builder.Services.AddScoped<IAppBadgeService, BrowserAppBadgeService>();
 builder.Services.AddScoped<ISystemBars, NoSystemBars>();

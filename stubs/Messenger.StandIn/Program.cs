@@ -9,6 +9,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton<Store>();
 builder.Services.AddSingleton<Tokens>();
 builder.Services.AddSingleton<Push>();
+builder.Services.AddSingleton<CallBook>();
 builder.Services.AddSignalR();
 var app = builder.Build();
 
@@ -17,6 +18,7 @@ app.MapAuth();
 app.MapLegal();
 app.MapChat();
 app.MapHub<ChatHub>("/hubs/chat");
+app.MapCalls();
 
 // The published Blazor WebAssembly client, on the same origin as the API.
 app.UseBlazorFrameworkFiles();

@@ -21,7 +21,8 @@ public sealed class CallSignaling(CallClient call)
         try
         {
             var delay = TimeSpan.FromSeconds(2);
-            while (!ct.IsCancellationRequested && !_call.IsConnected)
+            // The loop ends only once onConnected has run: a connected hub whose check failed tries again.
+            while (!ct.IsCancellationRequested)
             {
                 try
                 {

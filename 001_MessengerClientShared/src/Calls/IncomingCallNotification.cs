@@ -1,4 +1,5 @@
 using Messenger.Client.Core;
+using Messenger.Client.Shared.Services;
 
 namespace Messenger.Client.Shared.Calls;
 
@@ -14,4 +15,11 @@ public static class IncomingCallNotification
 		"reject" or "decline" => CallNotificationAction.Reject,
 		_ => CallNotificationAction.None
 	};
+
+	/// <summary>
+	/// The system notification of a ring: titled by the caller, its body the ring's status line;
+	/// an empty Url only brings the page forward.
+	/// </summary>
+	public static IncomingCallPresentation CreatePresentation(string callerName, string callId, bool video) =>
+		new(callerName, CallStatus.Text(new CallStatusModel(CallState.Ringing, video, false, false, false, false, TimeSpan.Zero)), callId, "");
 }
