@@ -71,7 +71,7 @@ public sealed class CallHub(Store store, CallBook book) : Hub
 {
     private Guid Me => Guid.Parse(Context.UserIdentifier!);
 
-    private string Label => Context.GetHttpContext()?.Request.Headers.UserAgent.ToString().Contains("Mobile") == true ? "телефоне" : "браузере";
+    private string Label => Context.GetHttpContext()?.Request.Headers.UserAgent.ToString().Contains("Mobile") == true ? "телефон" : "браузер";
 
     public override Task OnConnectedAsync()
     {

@@ -96,7 +96,7 @@ public class CallTests : IAsyncLifetime
         await PushAsync("IncomingCall", Chynara, "Чынара", "c2", "offer", false);
         await Eventually(() => Sent().Contains($"reject {Chynara} c2 busy"));
 
-        await PushAsync("CallHandledElsewhere", "c1", "accepted", "another-connection", "браузере");
+        await PushAsync("CallHandledElsewhere", "c1", "accepted", "another-connection", "браузер");
         host.WaitForAssertion(() => Assert.Empty(host.FindAll(".call-incoming")));
 
         await PushAsync("IncomingCall", Aigul, "Айгуль", "c3", "offer", false);

@@ -126,9 +126,9 @@ public partial class CallHost : IAsyncDisposable
     private void OnCallAnswered(Guid from, string? callId, string sdp) => Run(async () =>
     {
         if (!_session.Owns(from, callId ?? "", CallState.Calling)) return;
+        _session.Enter(CallState.Connecting);
         await Quietly(Sounds.StopRingtoneOutAsync);
         await _peer.SetAnswerAsync(sdp);
-        _session.Enter(CallState.Connecting);
         await BeginAsync();
     });
 
@@ -154,7 +154,7 @@ public partial class CallHost : IAsyncDisposable
     private void OnHandledElsewhere(string callId, string outcome, string byConnectionId, string viaLabel) => Run(async () =>
     {
         if (!_session.IsIn(CallState.Ringing, callId) || byConnectionId == Calls.ConnectionId) return;
-        await EndAsync(notify: false, outcome == "accepted" ? $"Звонок принят в другом {viaLabel}" : null);
+        await EndAsync(notify: false, outcome == "accepted" ? $"Звонок принят на другом устройстве ({viaLabel})" : null);
     });
 
     private void OnRenegotiated(Guid from, string? callId, string sdp, bool isOffer) => Run(async () =>
@@ -250,13 +250,13 @@ public partial class CallHost : IAsyncDisposable
             await _peer.EnsureReadyAsync(_self!, ApiBase);
             var answer = await _peer.AcceptOfferAsync(_offer, _video);
             if (!_session.IsIn(CallState.Ringing, id)) { await _peer.HangUpAsync(); return; }
+            _session.Enter(CallState.Connecting);
+            _accepting = false;
             if (!await Calls.CallAnswerAsync(peer, id, answer))
             {
                 await EndAsync(notify: false, "Звонок уже завершён");
                 return;
             }
-            _session.Enter(CallState.Connecting);
-            _accepting = false;
             await SendQueuedIceAsync(peer, id);
             await BeginAsync();
         }
