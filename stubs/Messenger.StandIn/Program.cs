@@ -10,6 +10,7 @@ builder.Services.AddSingleton<Store>();
 builder.Services.AddSingleton<Tokens>();
 builder.Services.AddSingleton<Push>();
 builder.Services.AddSingleton<MediaState>();
+builder.Services.AddSingleton<CallBook>();
 builder.Services.AddSignalR();
 var app = builder.Build();
 
@@ -23,6 +24,7 @@ app.MapTaxi();
 app.MapHub<ChatHub>("/hubs/chat");
 app.UseWebSockets();
 app.MapRoom();
+app.MapCalls();
 
 // The published Blazor WebAssembly client, on the same origin as the API.
 app.UseBlazorFrameworkFiles();
