@@ -1,7 +1,8 @@
 // Part of the messenger stand-in server. Replaces the real server's direct-call signalling: the
 // call hub (/hubs/call) relays offers, answers, ICE candidates and hang-ups between the two users'
 // connections, keeps a ring for a connection that joins late, ends a ring nobody answers and a call
-// whose heartbeats stopped, and tells a callee's other connections once one of them answered.
+// whose heartbeats stopped or whose connection was closed (sign-out), and tells a callee's other
+// connections once one of them answered.
 // GET /calls/ice-config lists no ICE servers: on one machine host candidates are enough.
 using Messenger.Contracts;
 using Messenger.Contracts.Calls;
@@ -79,10 +80,22 @@ public sealed class CallHub(Store store, CallBook book) : Hub
         return Task.CompletedTask;
     }
 
-    public override Task OnDisconnectedAsync(Exception? exception)
+    /// <summary>A connection the client closed (sign-out) hangs up the calls it holds; one that
+    /// dropped keeps them for its reconnect until the heartbeat timeout.</summary>
+    public override async Task OnDisconnectedAsync(Exception? exception)
     {
-        lock (store.Gate) book.Of(Me).Remove(Context.ConnectionId);
-        return Task.CompletedTask;
+        var outbox = new List<(IEnumerable<string>, string, object?[])>();
+        lock (store.Gate)
+        {
+            book.Of(Me).Remove(Context.ConnectionId);
+            if (exception is null)
+                foreach (var call in book.Calls.Values.Where(c => c.CallerConnection == Context.ConnectionId || c.CalleeConnection == Context.ConnectionId).ToList())
+                {
+                    book.Calls.Remove(call.Id);
+                    outbox.Add((book.Targets(call, call.Other(Me)), "CallEnded", [Me, call.Id, "hangup"]));
+                }
+        }
+        await book.Send(outbox);
     }
 
     /// <summary>The call that rings for this user and is not answered yet, for a connection that missed the offer.</summary>
