@@ -49,10 +49,7 @@ public static class Location
                     Location = new LocationMessageDto(LocationMessageDto.CurrentVersion, request.Latitude, request.Longitude,
                         request.Accuracy, now, request.LiveSeconds is { } live ? now.AddSeconds(live) : null),
                 };
-                conversation.Messages.Add(message);
-                store.Touch(conversation, message);
-                Store.MessageToMembers(conversation, message, "ReceiveMessage", outbox);
-                store.Changed(conversation, outbox);
+                store.Post(conversation, message, outbox);
             }
             await push.Send(outbox);
             return Results.NoContent();

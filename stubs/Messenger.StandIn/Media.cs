@@ -155,10 +155,7 @@ public static class Media
             File = new StoredFile(r.FileName, r.ContentType, session.Received.ToArray(),
                 new MediaMetadataDto(DurationSec: r.DurationSec, Width: r.Width, Height: r.Height)),
         };
-        conversation.Messages.Add(message);
-        store.Touch(conversation, message);
-        Store.MessageToMembers(conversation, message, "ReceiveMessage", outbox);
-        store.Changed(conversation, outbox);
+        store.Post(conversation, message, outbox);
         return Store.ToDto(conversation, message, session.UserId);
     }
 }

@@ -30,14 +30,13 @@ public sealed class RoomPeer(string identity, string name)
 public static class Room
 {
     public const int MaxParticipants = 12;
-    private static readonly byte[] Key = RandomNumberGenerator.GetBytes(32);
 
     private sealed record Claim(Guid Room, string Identity, string Name, long Exp);
     private sealed record Flags(bool Mic, bool Camera, bool Screen);
 
     public static void MapRoom(this WebApplication app)
     {
-        app.MapGroup("").RequireUser(agreementGate: true).MapPost("/chats/{id:guid}/call", (Guid id, HttpContext context, Store store) =>
+        app.MapGroup("").RequireUser(agreementGate: true).MapPost("/chats/{id:guid}/call", (Guid id, HttpContext context, Store store, Tokens tokens) =>
         {
             var me = context.UserId();
             string name;
@@ -50,13 +49,14 @@ public static class Room
             var identity = $"{me:N}.{Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4))}";
             var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(
                 new Claim(id, identity, name, DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds()), JsonSerializerOptions.Web));
-            return Results.Ok(new CallAccessDto($"ws://{context.Request.Host}/stand-in/room", $"{payload}.{Sign(payload)}",
+            return Results.Ok(new CallAccessDto($"ws://{context.Request.Host}/stand-in/room", $"{payload}.{tokens.Sign(payload)}",
                 id.ToString("N"), identity, MaxParticipants));
         });
 
         app.Map("/stand-in/room", async context =>
         {
-            if (!context.WebSockets.IsWebSocketRequest || Open(context.Request.Query["token"].ToString()) is not { } claim)
+            if (!context.WebSockets.IsWebSocketRequest
+                || Open(context.RequestServices.GetRequiredService<Tokens>(), context.Request.Query["token"].ToString()) is not { } claim)
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
@@ -118,14 +118,11 @@ public static class Room
         catch (WebSocketException) { }
     }
 
-    private static string Sign(string data) => Base64Url.EncodeToString(HMACSHA256.HashData(Key, Encoding.ASCII.GetBytes(data)));
-
     /// <summary>The claim of an unexpired token this process signed; else null.</summary>
-    private static Claim? Open(string token)
+    private static Claim? Open(Tokens tokens, string token)
     {
         var parts = token.Split('.');
-        if (parts.Length != 2 || !CryptographicOperations.FixedTimeEquals(
-                Encoding.ASCII.GetBytes(Sign(parts[0])), Encoding.ASCII.GetBytes(parts[1])))
+        if (parts.Length != 2 || !tokens.IsSigned(parts[0], parts[1]))
             return null;
         var claim = JsonSerializer.Deserialize<Claim>(Base64Url.DecodeFromChars(parts[0]), JsonSerializerOptions.Web);
         return claim?.Exp > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? claim : null;

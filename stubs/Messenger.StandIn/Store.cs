@@ -150,6 +150,15 @@ public sealed class Store(IConfiguration config)
             Location: m.Location);
     }
 
+    /// <summary>Adds a new message and queues it (ReceiveMessage) and the new summaries for every member.</summary>
+    public void Post(Conversation c, Message m, Outbox outbox)
+    {
+        c.Messages.Add(m);
+        Touch(c, m);
+        MessageToMembers(c, m, "ReceiveMessage", outbox);
+        Changed(c, outbox);
+    }
+
     /// <summary>Queues ConversationChanged for every member, each with their own summary.</summary>
     public void Changed(Conversation c, Outbox outbox)
     {

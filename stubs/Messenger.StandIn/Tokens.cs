@@ -30,9 +30,7 @@ public sealed class Tokens(IConfiguration config)
     public Guid? Validate(string token)
     {
         var parts = token.Split('.');
-        if (parts.Length != 3
-            || !CryptographicOperations.FixedTimeEquals(
-                Encoding.ASCII.GetBytes(Sign($"{parts[0]}.{parts[1]}")), Encoding.ASCII.GetBytes(parts[2])))
+        if (parts.Length != 3 || !IsSigned($"{parts[0]}.{parts[1]}", parts[2]))
             return null;
         try
         {
@@ -48,7 +46,11 @@ public sealed class Tokens(IConfiguration config)
 
     public static string NewRefreshToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
-    private string Sign(string data) => Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(data)));
+    /// <summary>The HMAC of data under this process's key, as access tokens and room tokens carry it.</summary>
+    public string Sign(string data) => Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(data)));
+
+    public bool IsSigned(string data, string signature) =>
+        CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Sign(data)), Encoding.ASCII.GetBytes(signature));
 
     /// <summary>
     /// Sets HttpContext.User from "Authorization: Bearer" or, for /hubs/*, the access_token query
