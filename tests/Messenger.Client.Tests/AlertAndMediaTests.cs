@@ -93,7 +93,7 @@ public class AlertAndMediaTests
     }
 
     /// <summary>Raises a ChatClient event as its hub connection does on a push.</summary>
-    private static void Push<T>(BunitContext context, string name, T arg) =>
+    internal static void Push<T>(BunitContext context, string name, T arg) =>
         ((Action<T>?)typeof(ChatClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(context.Services.GetRequiredService<ChatClient>()))?.Invoke(arg);
 

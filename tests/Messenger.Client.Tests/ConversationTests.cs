@@ -1,9 +1,15 @@
 using System.Net;
 using System.Text.Json;
+using Bunit;
 using Messenger.Client.Core;
+using Messenger.Client.Shared;
+using Messenger.Client.Shared.Auth;
 using Messenger.Client.Shared.Chat;
+using Messenger.Client.Shared.Components;
 using Messenger.Client.Shared.Services;
 using Messenger.Contracts;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
 
 namespace Messenger.Client.Tests;
 
@@ -73,6 +79,37 @@ public class ConversationTests
 
         Assert.Single(timeline.ThreadReplies);
         Assert.Equal(new ThreadSummaryDto(1, reply.CreatedAt, true), timeline.Find(root.Id)!.Aggregations!.Thread);
+    }
+
+    [Fact]
+    public async Task A_message_received_while_the_chat_loads_shows_once()
+    {
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var chat = Guid.NewGuid();
+        var message = Message(1, "привет") with { ConversationId = chat };
+        context.Services.AddMudServices();
+        context.Services.AddMessengerClient(new("http://api/"), new("http://api/"), () => new RouteHandler(r =>
+            r.RequestUri!.AbsolutePath.EndsWith("/messages") ? RouteHandler.Json(new MessagePageDto([message], null, null))
+                : new HttpResponseMessage(HttpStatusCode.NotFound)));
+        context.Services.AddSingleton<IAuthEndpointProvider>(new AuthEndpointProvider("/auth"));
+        context.Services.AddScoped<IAccessTokenAccessor, BrowserTokenStore>();
+        context.Services.AddSingleton<IClientCache, BrowserClientCache>();
+        context.Services.AddScoped<IChatLocationService, BrowserChatLocationService>();
+        context.Services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
+        context.Services.AddScoped<IAttachmentSaver, BrowserAttachmentSaver>();
+        await context.Services.GetRequiredService<IClientCache>().InitAsync(Me);
+        // The cache read is held while the message arrives live; the cache then has it too, as
+        // CacheUpdater stores every received message, and so has the history page.
+        var cacheRead = context.JSInterop.Setup<string?>("localStorage.getItem", $"mc-cache:{Me:N}:messages:{chat:N}");
+        var view = context.Render<ChatView>(p => p.Add(v => v.ConversationId, chat).Add(v => v.UserId, Me).Add(v => v.ApiBaseUrl, "http://api"));
+
+        AlertAndMediaTests.Push(context, "MessageReceived", message);
+        view.WaitForAssertion(() => Assert.Single(view.FindAll(".bubble-text")));
+        cacheRead.SetResult(JsonSerializer.Serialize(new[] { message }, JsonSerializerOptions.Web));
+
+        view.WaitForAssertion(() => Assert.Contains(context.JSInterop.Invocations, i => i.Identifier == "localStorage.setItem"));
+        Assert.Single(view.FindAll(".bubble-text"));
     }
 
     [Fact]

@@ -55,14 +55,17 @@ public sealed class ChatTimeline
 
     public int IndexOf(Guid messageId) => _messages.FindIndex(x => x.Id == messageId);
 
-    /// <summary>Add a loaded batch of messages; thread replies only update their roots' summaries.</summary>
+    /// <summary>
+    /// Add a loaded batch of messages, skipping those already held (one received live while the
+    /// batch was read); thread replies only update their roots' summaries.
+    /// </summary>
     public void Load(IEnumerable<MessageDto> messages)
     {
         var replies = new List<MessageDto>();
         foreach (var message in messages)
             if (SkipThreadReply(message))
                 replies.Add(message);
-            else
+            else if (!Contains(message.Id))
                 _messages.Add(message);
         Sort(_messages);
         ReconcileThreadSummaries(replies);
