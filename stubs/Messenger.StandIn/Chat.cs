@@ -45,17 +45,7 @@ public static class Chat
             lock (store.Gate)
             {
                 if (userId == me || !store.Users.TryGetValue(userId, out var other)) return Results.NotFound();
-                var conversation = store.ConversationsOf(me).FirstOrDefault(c => c.Type == "Direct" && c.Member(userId) is not null);
-                if (conversation is null)
-                {
-                    conversation = new Conversation { Id = Guid.NewGuid(), Type = "Direct" };
-                    conversation.Members.Add(new Member { UserId = me, Role = "member" });
-                    conversation.Members.Add(new Member { UserId = userId, Role = "member" });
-                    store.Conversations[conversation.Id] = conversation;
-                    store.Touch(conversation);
-                    store.Changed(conversation, outbox);
-                }
-                response = new StartDirectResponse(conversation.Id, other.Phone);
+                response = new StartDirectResponse(store.Direct(me, userId, outbox).Id, other.Phone);
             }
             await push.Send(outbox);
             return Results.Ok(response);

@@ -122,6 +122,19 @@ public sealed class Store(IConfiguration config)
     public IEnumerable<Conversation> ConversationsOf(Guid userId) =>
         Conversations.Values.Where(c => c.Member(userId) is not null);
 
+    /// <summary>The direct conversation of the two users; a new one is queued (ConversationChanged) to both.</summary>
+    public Conversation Direct(Guid me, Guid other, Outbox outbox)
+    {
+        if (ConversationsOf(me).FirstOrDefault(c => c.Type == "Direct" && c.Member(other) is not null) is { } known) return known;
+        var conversation = new Conversation { Id = Guid.NewGuid(), Type = "Direct" };
+        conversation.Members.Add(new Member { UserId = me, Role = "member" });
+        conversation.Members.Add(new Member { UserId = other, Role = "member" });
+        Conversations[conversation.Id] = conversation;
+        Touch(conversation);
+        Changed(conversation, outbox);
+        return conversation;
+    }
+
     public static UserDto ToDto(User user) => new(user.Id, user.Phone.TrimStart('+'), user.Name, Phone: user.Phone);
 
     public ConversationSummaryDto Summary(Conversation c, Guid viewer)
