@@ -2,7 +2,8 @@
 // call hub (/hubs/call) relays offers, answers, ICE candidates and hang-ups between the two users'
 // connections, keeps a ring for a connection that joins late, ends a ring nobody answers and a call
 // whose heartbeats stopped or whose connection was closed (sign-out), and tells a callee's other
-// connections once one of them answered.
+// connections once one of them answered. A call that rang at the callee and ended leaves a "Call"
+// message from the caller in the two users' direct chat.
 // GET /calls/ice-config lists no ICE servers: on one machine host candidates are enough.
 using Messenger.Contracts;
 using Messenger.Contracts.Calls;
@@ -26,7 +27,7 @@ public sealed class DirectCall
 }
 
 /// <summary>Calls and call-hub connections of every user, under the store's Gate.</summary>
-public sealed class CallBook(Store store, IHubContext<CallHub> hub)
+public sealed class CallBook(Store store, IHubContext<CallHub> hub, Push push)
 {
     public static readonly TimeSpan RingTimeout = TimeSpan.FromSeconds(60);
     /// <summary>An answered call with no heartbeat for this long is over.</summary>
@@ -41,10 +42,24 @@ public sealed class CallBook(Store store, IHubContext<CallHub> hub)
     public IEnumerable<string> Targets(DirectCall call, Guid user) =>
         user == call.Caller ? [call.CallerConnection] : call.CalleeConnection is { } c ? [c] : Of(user).ToList();
 
-    public async Task Send(List<(IEnumerable<string> To, string Method, object?[] Args)> outbox)
+    /// <summary>Sends the call events, then the chat events (a call record) if any.</summary>
+    public async Task Send(List<(IEnumerable<string> To, string Method, object?[] Args)> outbox, Outbox? chat = null)
     {
         foreach (var (to, method, args) in outbox)
             await hub.Clients.Clients(to.ToList()).SendCoreAsync(method, args);
+        if (chat is not null) await push.Send(chat);
+    }
+
+    /// <summary>Removes the call and posts its record from the caller into the direct chat of the two. Call under the Gate.</summary>
+    public void End(DirectCall call, Outbox chat)
+    {
+        Calls.Remove(call.Id);
+        var conversation = store.Direct(call.Caller, call.Callee, chat);
+        store.Post(conversation, new Message
+        {
+            Id = Guid.NewGuid(), SenderId = call.Caller, ClientMessageId = Guid.NewGuid(), Seq = ++conversation.LastSeq,
+            Content = "", Type = "Call",
+        }, chat);
     }
 
     /// <summary>Ends the call with "timeout" once it rang too long unanswered or lost its heartbeat.</summary>
@@ -54,16 +69,17 @@ public sealed class CallBook(Store store, IHubContext<CallHub> hub)
         {
             await Task.Delay(TimeSpan.FromSeconds(5));
             var outbox = new List<(IEnumerable<string>, string, object?[])>();
+            var chat = new Outbox();
             lock (store.Gate)
             {
                 if (!Calls.TryGetValue(callId, out var call)) return;
                 var limit = call.CalleeConnection is null ? RingTimeout : InCallTimeout;
                 if (DateTimeOffset.UtcNow - call.LastSeen < limit) continue;
-                Calls.Remove(callId);
+                End(call, chat);
                 outbox.Add((Targets(call, call.Caller), "CallEnded", [call.Callee, callId, "timeout"]));
                 outbox.Add((Targets(call, call.Callee), "CallEnded", [call.Caller, callId, "timeout"]));
             }
-            await Send(outbox);
+            await Send(outbox, chat);
         }
     }
 }
@@ -85,17 +101,18 @@ public sealed class CallHub(Store store, CallBook book) : Hub
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
         var outbox = new List<(IEnumerable<string>, string, object?[])>();
+        var chat = new Outbox();
         lock (store.Gate)
         {
             book.Of(Me).Remove(Context.ConnectionId);
             if (exception is null)
                 foreach (var call in book.Calls.Values.Where(c => c.CallerConnection == Context.ConnectionId || c.CalleeConnection == Context.ConnectionId).ToList())
                 {
-                    book.Calls.Remove(call.Id);
+                    book.End(call, chat);
                     outbox.Add((book.Targets(call, call.Other(Me)), "CallEnded", [Me, call.Id, "hangup"]));
                 }
         }
-        await book.Send(outbox);
+        await book.Send(outbox, chat);
     }
 
     /// <summary>The call that rings for this user and is not answered yet, for a connection that missed the offer.</summary>
@@ -167,27 +184,31 @@ public sealed class CallHub(Store store, CallBook book) : Hub
     public async Task HangUp(Guid toUserId, string? callId)
     {
         var outbox = new List<(IEnumerable<string>, string, object?[])>();
+        var chat = new Outbox();
         lock (store.Gate)
         {
             if (Find(callId, toUserId) is not { } call) return;
-            book.Calls.Remove(call.Id);
+            book.End(call, chat);
             outbox.Add((book.Targets(call, toUserId), "CallEnded", [Me, call.Id, "hangup"]));
         }
-        await book.Send(outbox);
+        await book.Send(outbox, chat);
     }
 
-    /// <summary>The callee declines ("declined") or is busy ("busy"): the caller hears why, the callee's other connections stop ringing.</summary>
+    /// <summary>The callee declines ("declined") or is busy ("busy"): the caller hears why, the callee's other connections stop ringing.
+    /// A busy callee was in another call, so no call happened: it leaves no record.</summary>
     public async Task RejectCall(Guid toUserId, string? callId, string reason)
     {
         var outbox = new List<(IEnumerable<string>, string, object?[])>();
+        var chat = new Outbox();
         lock (store.Gate)
         {
             if (Find(callId, toUserId) is not { } call || call.Callee != Me || call.CalleeConnection is not null) return;
-            book.Calls.Remove(call.Id);
+            if (reason == "busy") book.Calls.Remove(call.Id);
+            else book.End(call, chat);
             outbox.Add(([call.CallerConnection], "CallRejected", [Me, call.Id, reason]));
             outbox.Add((Others(), "CallHandledElsewhere", [call.Id, "declined", Context.ConnectionId, Label]));
         }
-        await book.Send(outbox);
+        await book.Send(outbox, chat);
     }
 
     private async Task<bool> Relay(Guid toUserId, string? callId, string method, params object?[] rest)
