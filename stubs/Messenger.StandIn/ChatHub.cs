@@ -78,6 +78,7 @@ public sealed class ChatHub(Store store, Push push) : Hub
             if (conversation?.Member(Me) is null) throw new HubException("not_a_member");
             if (conversation.Messages.Find(m => m.SenderId == Me && m.ClientMessageId == clientMessageId) is { } known)
                 return Store.ToDto(conversation, known, Me);
+            if (conversation.TakesMessages?.Invoke() == false) throw new HubException("chat_closed");
             if (string.IsNullOrWhiteSpace(content)) throw new HubException("empty_message");
             var target = threadRootId ?? replyToId;
             var root = target is { } id ? conversation.Find(id) : null;

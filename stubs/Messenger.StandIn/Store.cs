@@ -52,6 +52,8 @@ public sealed class Conversation
     public long LastSeq { get; set; }
     /// <summary>Store.Version of the latest change, for sync deltas.</summary>
     public long Version { get; set; }
+    /// <summary>A ride chat's rule whether it still takes messages (Taxi.cs: while its order is open); null for other chats.</summary>
+    public Func<bool>? TakesMessages { get; init; }
 
     public Member? Member(Guid userId) => Members.Find(m => m.UserId == userId);
     public Message? Find(Guid messageId) => Messages.Find(m => m.Id == messageId);

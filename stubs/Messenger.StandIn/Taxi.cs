@@ -2,8 +2,8 @@
 // one seeded queue with its directions, driver applications approved at once, the line of drivers
 // with heartbeats, passengers' orders offered to the first driver on the line (the next one on
 // decline or expiry), the ride's milestones and rating, and the ride chat: on accept, a messenger
-// conversation of passenger and driver that the chat REST API and hub serve. In memory behind
-// Store.Gate; there is no taxi hub, the clients poll.
+// conversation of passenger and driver that the chat REST API and hub serve (the hub takes no
+// messages once the order is closed). In memory behind Store.Gate; there is no taxi hub, the clients poll.
 using Messenger.Taxi.Contracts;
 
 namespace Messenger.StandIn;
@@ -355,7 +355,7 @@ public static class Taxi
                 order.DriverUserId = me;
                 queue.Line.RemoveAll(e => e.UserId == me);
                 queue.Sequence++;
-                var chat = new Conversation { Id = Guid.NewGuid(), Type = "Taxi", Title = "Чат поездки" };
+                var chat = new Conversation { Id = Guid.NewGuid(), Type = "Taxi", Title = "Чат поездки", TakesMessages = () => order.IsOpen };
                 chat.Members.Add(new Member { UserId = order.PassengerId, Role = "member" });
                 chat.Members.Add(new Member { UserId = me, Role = "member" });
                 store.Conversations[chat.Id] = chat;
