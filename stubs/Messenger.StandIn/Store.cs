@@ -52,6 +52,8 @@ public sealed class Conversation
     public long LastSeq { get; set; }
     /// <summary>Store.Version of the latest change, for sync deltas.</summary>
     public long Version { get; set; }
+    /// <summary>A ride chat's rule whether it still takes messages (Taxi.cs: while its order is open); null for other chats.</summary>
+    public Func<bool>? TakesMessages { get; init; }
 
     public Member? Member(Guid userId) => Members.Find(m => m.UserId == userId);
     public Message? Find(Guid messageId) => Messages.Find(m => m.Id == messageId);
@@ -121,6 +123,19 @@ public sealed class Store(IConfiguration config)
 
     public IEnumerable<Conversation> ConversationsOf(Guid userId) =>
         Conversations.Values.Where(c => c.Member(userId) is not null);
+
+    /// <summary>The direct conversation of the two users; a new one is queued (ConversationChanged) to both.</summary>
+    public Conversation Direct(Guid me, Guid other, Outbox outbox)
+    {
+        if (ConversationsOf(me).FirstOrDefault(c => c.Type == "Direct" && c.Member(other) is not null) is { } known) return known;
+        var conversation = new Conversation { Id = Guid.NewGuid(), Type = "Direct" };
+        conversation.Members.Add(new Member { UserId = me, Role = "member" });
+        conversation.Members.Add(new Member { UserId = other, Role = "member" });
+        Conversations[conversation.Id] = conversation;
+        Touch(conversation);
+        Changed(conversation, outbox);
+        return conversation;
+    }
 
     public static UserDto ToDto(User user) => new(user.Id, user.Phone.TrimStart('+'), user.Name, Phone: user.Phone);
 
