@@ -90,7 +90,7 @@ public class ChatScreenTests : IAsyncLifetime
         string[] Names() => dialogs.FindAll(".user-row .name").Select(n => n.TextContent).ToArray();
 
         dialogs.WaitForAssertion(() => dialogs.Find(".people-search input").Input("Ан"));
-        Assert.Equal(["Анна"], Names());
+        dialogs.WaitForAssertion(() => Assert.Equal(["Анна"], Names()));
 
         dialogs.Find(".people-search input").Input("0555 123 456");
         dialogs.WaitForAssertion(() => Assert.Equal(["Бек"], Names()));

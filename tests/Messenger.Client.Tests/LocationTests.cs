@@ -78,10 +78,10 @@ public class LocationTests : IAsyncLifetime
         Assert.Empty(chat.FindAll(".bubble-text"));
         Assert.Single(chat.FindAll(".bubble .location-map.is-live"));
 
-        chat.FindAll(".map-open")[0].Click();
+        await chat.FindAll(".map-open")[0].ClickAsync(new());
         Assert.Equal("Скопировать координаты: 42.87, 74.61", chat.Find(".location-viewer .viewer-action").GetAttribute("title"));
         Assert.Contains("/tiles/15/", chat.Find(".location-viewer .map-tile-layer img").GetAttribute("src"));
-        chat.Find(".location-viewer").KeyDown(new KeyboardEventArgs { Key = "+" });
+        await chat.Find(".location-viewer").KeyDownAsync(new KeyboardEventArgs { Key = "+" });
         Assert.Contains("/tiles/16/", chat.Find(".location-viewer .map-tile-layer img").GetAttribute("src"));
 
         _synced = _theirs with { Location = _theirs.Location! with { Latitude = 42.9, Longitude = 74.7 } };

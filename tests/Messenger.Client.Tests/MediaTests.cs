@@ -50,7 +50,7 @@ public class MediaTests
         var file = Message("File", "report.pdf", "application/pdf");
         var card = Render(file, m => downloaded = m);
         Assert.Contains("report.pdf", card.Find(".file-card").TextContent);
-        card.Find(".file-card").Click();
+        await card.Find(".file-card").ClickAsync(new());
         Assert.Same(file, downloaded);
     }
 
