@@ -2,14 +2,11 @@ using System.Net;
 using System.Text.Json;
 using Bunit;
 using Messenger.Client.Core;
-using Messenger.Client.Shared;
-using Messenger.Client.Shared.Auth;
 using Messenger.Client.Shared.Chat;
 using Messenger.Client.Shared.Components;
 using Messenger.Client.Shared.Services;
 using Messenger.Contracts;
 using Microsoft.Extensions.DependencyInjection;
-using MudBlazor.Services;
 
 namespace Messenger.Client.Tests;
 
@@ -88,16 +85,8 @@ public class ConversationTests
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         var chat = Guid.NewGuid();
         var message = Message(1, "привет") with { ConversationId = chat };
-        context.Services.AddMudServices();
-        context.Services.AddMessengerClient(new("http://api/"), new("http://api/"), () => new RouteHandler(r =>
-            r.RequestUri!.AbsolutePath.EndsWith("/messages") ? RouteHandler.Json(new MessagePageDto([message], null, null))
-                : new HttpResponseMessage(HttpStatusCode.NotFound)));
-        context.Services.AddSingleton<IAuthEndpointProvider>(new AuthEndpointProvider("/auth"));
-        context.Services.AddScoped<IAccessTokenAccessor, BrowserTokenStore>();
-        context.Services.AddSingleton<IClientCache, BrowserClientCache>();
-        context.Services.AddScoped<IChatLocationService, BrowserChatLocationService>();
-        context.Services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
-        context.Services.AddScoped<IAttachmentSaver, BrowserAttachmentSaver>();
+        context.Services.AddChatView(r => r.RequestUri!.AbsolutePath.EndsWith("/messages")
+            ? RouteHandler.Json(new MessagePageDto([message], null, null)) : new HttpResponseMessage(HttpStatusCode.NotFound));
         await context.Services.GetRequiredService<IClientCache>().InitAsync(Me);
         // The cache read is held while the message arrives live; the cache then has it too, as
         // CacheUpdater stores every received message, and so has the history page.

@@ -1,21 +1,17 @@
 using System.Net;
 using Bunit;
 using Messenger.Client.Core;
-using Messenger.Client.Shared;
-using Messenger.Client.Shared.Auth;
 using Messenger.Client.Shared.Components;
 using Messenger.Client.Shared.Services;
 using Messenger.Contracts;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using MudBlazor.Services;
 
 namespace Messenger.Client.Tests;
 
 /// <summary>Location messages in an open chat, with the services joined as the host joins them.</summary>
 public class LocationTests : IAsyncLifetime
 {
-    private static readonly Uri Api = new("http://api/");
     private static readonly Guid Me = Guid.NewGuid(), Chat = Guid.NewGuid();
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
     private readonly BunitContext _context = new();
@@ -28,14 +24,8 @@ public class LocationTests : IAsyncLifetime
     public LocationTests()
     {
         _context.JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddMudServices();
-        Services.AddMessengerClient(Api, Api, () => new RouteHandler(Answer));
-        Services.AddSingleton<IAuthEndpointProvider>(new AuthEndpointProvider("/auth"));
-        Services.AddScoped<IAccessTokenAccessor, BrowserTokenStore>();
-        Services.AddSingleton<IClientCache, BrowserClientCache>();
+        Services.AddChatView(Answer);
         Services.AddScoped<IChatLocationService, Here>();
-        Services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
-        Services.AddScoped<IAttachmentSaver, BrowserAttachmentSaver>();
     }
 
     private static MessageDto Located(Guid sender, long seq, LocationMessageDto location) =>

@@ -1,7 +1,13 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Messenger.Client.Core;
+using Messenger.Client.Shared;
+using Messenger.Client.Shared.Auth;
+using Messenger.Client.Shared.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
+using MudBlazor.Services;
 
 namespace Messenger.Client.Tests;
 
@@ -60,4 +66,21 @@ public static class BunitSettings
     /// <summary>Rendering waits get room for a loaded machine (CI builds beside the tests).</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     public static void Init() => Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+}
+
+public static class ChatViewServices
+{
+    /// <summary>What an open ChatView needs, joined as the host joins it, over an API at http://api/ answered by a function.</summary>
+    public static void AddChatView(this IServiceCollection services, Func<HttpRequestMessage, HttpResponseMessage> answer)
+    {
+        var api = new Uri("http://api/");
+        services.AddMudServices();
+        services.AddMessengerClient(api, api, () => new RouteHandler(answer));
+        services.AddSingleton<IAuthEndpointProvider>(new AuthEndpointProvider("/auth"));
+        services.AddScoped<IAccessTokenAccessor, BrowserTokenStore>();
+        services.AddSingleton<IClientCache, BrowserClientCache>();
+        services.AddScoped<IChatLocationService, BrowserChatLocationService>();
+        services.AddScoped<ILiveLocationRuntime, UnsupportedLiveLocationRuntime>();
+        services.AddScoped<IAttachmentSaver, BrowserAttachmentSaver>();
+    }
 }
