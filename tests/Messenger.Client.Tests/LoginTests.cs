@@ -76,21 +76,21 @@ public class LoginTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Development_code_registers_a_new_phone_after_a_wrong_code()
+    public async Task Development_code_registers_a_new_phone_after_a_wrong_code()
     {
         var login = _context.Render<Login>();
         login.WaitForAssertion(() => Click(login, "Войти тестовым кодом"));
-        login.Find(".digits-field input").Input("555123456");
+        await login.WaitForElement(".digits-field input").InputAsync(new() { Value = "555123456" });
         Click(login, "Далее");
-        login.WaitForAssertion(() => login.Find(".code-field input").Input("11111"));
+        await login.WaitForElement(".code-field input").InputAsync(new() { Value = "11111" });
         Click(login, "Войти");
         login.WaitForAssertion(() => Assert.Contains("Осталось попыток: 4", login.Markup));
 
-        login.Find(".code-field input").Input("00000");
+        await login.Find(".code-field input").InputAsync(new() { Value = "00000" });
         Click(login, "Войти");
         login.WaitForAssertion(() => Assert.Contains("Создайте профиль", login.Markup));
-        login.Find(".login-field input").Input("Анна");
-        login.Find(".agreement-consent input[type=checkbox]").Change(true);
+        await login.Find(".login-field input").InputAsync(new() { Value = "Анна" });
+        await login.Find(".agreement-consent input[type=checkbox]").ChangeAsync(new() { Value = true });
         Click(login, "Зарегистрироваться");
 
         login.WaitForAssertion(AssertSignedIn);
@@ -100,7 +100,7 @@ public class LoginTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Reverse_login_reaches_the_code_step_and_signs_in_with_the_attempt()
+    public async Task Reverse_login_reaches_the_code_step_and_signs_in_with_the_attempt()
     {
         var login = _context.Render<Login>();
         login.WaitForAssertion(() => Click(login, "Продолжить через WhatsApp"));
@@ -108,7 +108,7 @@ public class LoginTests : IAsyncLifetime
         // The status poll answers code_sent after one 2 s tick.
         login.WaitForAssertion(() => Assert.Contains("Введите код", login.Markup));
         Assert.Contains("+996 *** **123", login.Markup);
-        login.Find(".code-field input").Input("00000");
+        await login.Find(".code-field input").InputAsync(new() { Value = "00000" });
         Click(login, "Войти");
 
         login.WaitForAssertion(AssertSignedIn);
