@@ -97,11 +97,6 @@ public class AlertAndMediaTests
         ((Action<T>?)typeof(ChatClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(context.Services.GetRequiredService<ChatClient>()))?.Invoke(arg);
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-    }
-
     private static MessageDto Text(Guid conversation, Guid sender) =>
         new(Guid.NewGuid(), conversation, sender, 1, "привет", DateTimeOffset.UtcNow, "Text", null, null, null);
 
@@ -115,11 +110,11 @@ public class AlertAndMediaTests
         var shown = () => context.JSInterop.Invocations["tgNotifications.show"].Select(c => (string)c.Arguments[3]!).ToList();
 
         Push(context, "MessageReceived", Text(first, other));
-        await Until(() => shown().Count == 1);
+        await Poll.Eventually(() => shown().Count == 1);
         Push(context, "MessageReceived", Text(first, Me));
         Push(context, "MessageReceived", Text(open, other));
         Push(context, "MessageReceived", Text(last, other));
-        await Until(() => shown().Count == 2);
+        await Poll.Eventually(() => shown().Count == 2);
 
         Assert.Equal([$"/c/{first}", $"/c/{last}"], shown());
     }

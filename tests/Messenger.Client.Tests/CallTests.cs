@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor.Services;
+using static Messenger.Client.Tests.Poll;
 
 namespace Messenger.Client.Tests;
 
@@ -78,13 +79,6 @@ public class CallTests : IAsyncLifetime
         _app!.Services.GetRequiredService<IHubContext<RecordingHub>>().Clients.All.SendCoreAsync(method, args);
 
     private List<string> Sent() { lock (_seen.Sent) return [.. _seen.Sent]; }
-
-    /// <summary>Waits for what the hub hears, which renders nothing.</summary>
-    private static async Task Eventually(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
 
     [Fact]
     public async Task A_missed_ring_rings_on_connect_a_second_caller_hears_busy_and_an_answer_elsewhere_stops_it()

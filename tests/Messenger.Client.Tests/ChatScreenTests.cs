@@ -73,6 +73,8 @@ public class ChatScreenTests : IAsyncLifetime
 
         _server.Open.SetResult();
         list.WaitForAssertion(() => Assert.Equal(["С сервера"], Names()));
+        // The list saves the server's rows after showing them; a sync before that save would be overwritten.
+        await Poll.Eventually(() => Services.GetRequiredService<IClientCache>().GetConversationsAsync().Result[0].Title == "С сервера");
 
         Services.GetRequiredService<CacheUpdater>().Start();
         await Services.GetRequiredService<SyncClient>().SyncAsync();

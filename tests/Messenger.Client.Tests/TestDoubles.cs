@@ -61,6 +61,16 @@ public static class Tokens
             .Replace('+', '-').Replace('/', '_') + ".sig";
 }
 
+public static class Poll
+{
+    /// <summary>Waits for what renders nothing (what a hub hears, a cache write), then asserts it.</summary>
+    public static async Task Eventually(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+}
+
 public static class BunitSettings
 {
     /// <summary>Rendering waits get room for a loaded machine (CI builds beside the tests).</summary>
