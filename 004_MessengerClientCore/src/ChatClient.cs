@@ -235,11 +235,14 @@ public class ChatClient : IAsyncDisposable
                 // the connection is reported restored.
                 await connection.InvokeAsync("JoinConversation", conversationId);
             }
+            catch (HubException)
+            {
+                // The server refused it: drop it; it returns only when the caller joins again.
+                lock (_joinedConversations) _joinedConversations.Remove(conversationId);
+            }
             catch
             {
-                // Any failure drops the conversation, including a transient one; it returns only
-                // when the caller joins again.
-                lock (_joinedConversations) _joinedConversations.Remove(conversationId);
+                // A transport failure (the connection dropped again) keeps it for the next restore.
             }
         }
     }

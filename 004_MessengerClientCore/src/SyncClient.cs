@@ -78,7 +78,10 @@ public sealed class SyncClient
         if (!await _running.WaitAsync(0, cancellationToken))
         {
             Interlocked.Exchange(ref _rerunRequested, 1);
-            return;
+            // The running pull may have released and checked the flag just before it was set:
+            // then the gate is free now and this call runs the pull itself.
+            if (!await _running.WaitAsync(0, cancellationToken))
+                return;
         }
         try
         {
