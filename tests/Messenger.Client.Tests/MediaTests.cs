@@ -41,6 +41,16 @@ public class MediaTests
         player.Find(".voice-btn").Click();
         player.WaitForAssertion(() => Assert.Equal($"http://api/media/{voice.Id:N}?t=t", play.Invocations.Single().Arguments[2]));
 
+        // A quick click on the waveform: the release comes while the press still measures the track.
+        var width = context.JSInterop.Setup<double>("tgMedia.elementWidth", _ => true);
+        var wave = player.Find(".wave");
+        var press = wave.PointerDownAsync(new() { OffsetX = 50, PointerId = 1 });
+        var release = wave.PointerUpAsync(new() { PointerId = 1 });
+        width.SetResult(200);
+        await Task.WhenAll(press, release);
+        player.WaitForAssertion(() => Assert.Equal(0.75, context.JSInterop.Invocations["tgAudio.seek"].Single().Arguments[1]));
+        context.JSInterop.VerifyInvoke("tgMedia.releasePointer");
+
         var photo = Message("File", "cat.png", "image/png");
         var image = Render(photo);
         image.WaitForAssertion(() => Assert.Equal($"http://api/media/{photo.Id:N}?t=t&size=800&mode=scale",

@@ -44,6 +44,9 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
     double _measured;
     double _trackWidth;
     double? _dragging;
+    // Completes when the last pointer-down has measured the track and set the drag; a release that
+    // comes earlier (a quick click) waits for it.
+    Task _pressed = Task.CompletedTask;
 
     string OwnerId => MessageId.ToString("N");
 
@@ -304,9 +307,12 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
     {
         // The width is measured once per drag and reused by every move. Pointer capture keeps move
         // and up events arriving after the pointer leaves the track.
+        var pressed = new TaskCompletionSource();
+        _pressed = pressed.Task;
         _trackWidth = await Call<double>("tgMedia.elementWidth", _track);
         await CallVoid("tgMedia.capturePointer", _track, e.PointerId);
         _dragging = At(e.OffsetX);
+        pressed.SetResult();
         StateHasChanged();
     }
 
@@ -320,6 +326,7 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
 
     async Task OnPointerUp(PointerEventArgs e)
     {
+        await _pressed;
         if (_dragging is not { } target)
             return;
 
