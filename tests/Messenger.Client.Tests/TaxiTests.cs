@@ -107,4 +107,20 @@ public class TaxiTests
         Assert.Equal(expected, context.Services.GetRequiredService<NavigationManager>().Uri);
         Assert.Equal(canGoBack ? 1 : 0, back.Invocations.Count);
     }
+
+    [Fact]
+    public void A_ride_chat_shown_after_another_is_hidden_once_both_panels_are()
+    {
+        var scope = new TaxiChatScope();
+        Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+
+        // The next ride's panel mounts before the last one's is disposed.
+        scope.Show(first, Guid.NewGuid());
+        scope.Show(second, Guid.NewGuid());
+        scope.Hide(first);
+        Assert.True(scope.IsVisible(second));
+        scope.Hide(second);
+
+        Assert.False(scope.IsVisible(second));
+    }
 }

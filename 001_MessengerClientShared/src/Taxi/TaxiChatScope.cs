@@ -17,7 +17,7 @@ public sealed class TaxiChatScope
         lock (_gate)
         {
             // Registering another conversation overwrites the ids but keeps the counts from the
-            // earlier one.
+            // earlier one, so the earlier one's Unregister still takes its count back.
             _conversationId = conversationId;
             _orderId = orderId;
             _subscriptions++;
@@ -28,12 +28,8 @@ public sealed class TaxiChatScope
     {
         lock (_gate)
         {
-            // Calls for a conversation that is no longer tracked are ignored, leaving the counts
-            // untouched.
-            if (_conversationId != conversationId)
-            {
-                return;
-            }
+            // A call for a conversation that is no longer tracked still takes back the count it
+            // added; the ids clear once nothing is counted.
             _subscriptions = Math.Max(0, _subscriptions - 1);
             ClearIfUnused();
         }
@@ -53,10 +49,7 @@ public sealed class TaxiChatScope
     {
         lock (_gate)
         {
-            if (_conversationId != conversationId)
-            {
-                return;
-            }
+            // As in Unregister: an earlier conversation's panel takes back its own count.
             _visiblePanels = Math.Max(0, _visiblePanels - 1);
             ClearIfUnused();
         }
