@@ -97,4 +97,16 @@ public class RoomTests : IAsyncDisposable
 
         Assert.Equal(["Бакыт", "Чынара", "Я"], roster.Ordered.Select(p => p.Name));
     }
+
+    [Fact]
+    public void The_users_own_screen_leaves_the_spotlight_to_who_spoke()
+    {
+        var roster = new RoomRoster();
+        roster.Join(Me, "Я", isSelf: true);
+        roster.Join(Bakyt, "Бакыт");
+        roster.SetMedia(Me, isSharingScreen: true);
+        roster.SetSpeaking([Bakyt]);
+
+        Assert.Equal("Бакыт", RoomGrid.Spotlight(roster.Ordered)?.Name);
+    }
 }

@@ -21,7 +21,7 @@ public sealed class RoomGrid
 
 	// A shared screen first, else whoever spoke last; never the user themselves, else nothing.
 	public static RoomParticipant? Spotlight(IReadOnlyList<RoomParticipant> ordered)
-		=> ordered.FirstOrDefault(x => x.IsSharingScreen)
+		=> ordered.FirstOrDefault(x => x.IsSharingScreen && !x.IsSelf)
 		   ?? ordered.FirstOrDefault(x => !x.IsSelf && x.LastSpokeAt > 0);
 
 	/// <summary>
