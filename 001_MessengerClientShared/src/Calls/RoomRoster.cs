@@ -64,8 +64,8 @@ public sealed class RoomRoster
 	public void SetSpeaking(IEnumerable<string> speaking)
 	{
 		var loudest = speaking.ToHashSet(StringComparer.Ordinal);
-		// One tick per update, shared by everyone speaking in it, so simultaneous speakers tie and
-		// fall back to join order.
+		// One tick per update, shared by everyone who starts speaking in it, so simultaneous speakers
+		// tie and fall back to join order.
 		var tick = ++_speechTick;
 		// Iterates a copy because every entry is reassigned inside the loop.
 		foreach (var (identity, participant) in _participants.ToList())
@@ -73,7 +73,7 @@ public sealed class RoomRoster
 			var nowSpeaking = loudest.Contains(identity);
 			// Stamped when speech starts, not when LiveKit's periodic notification confirms it: stamping late would record
 			// the beginning of every sentence at the moment it ended, and the grid would promote across itself mid-sentence.
-			_participants[identity] = participant with { IsSpeaking = nowSpeaking, LastSpokeAt = nowSpeaking ? tick : participant.LastSpokeAt };
+			_participants[identity] = participant with { IsSpeaking = nowSpeaking, LastSpokeAt = nowSpeaking && !participant.IsSpeaking ? tick : participant.LastSpokeAt };
 		}
 	}
 
