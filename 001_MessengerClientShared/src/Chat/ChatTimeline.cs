@@ -25,6 +25,12 @@ public sealed class ChatTimeline
     /// <remarks>Kept as data rather than a flag so reconciliation can refresh it.</remarks>
     public MessageDto? ThreadRoot { get; private set; }
 
+    /// <summary>
+    /// The open thread's root id; a thread opened from a reply whose root is not loaded has that
+    /// reply as ThreadRoot.
+    /// </summary>
+    private Guid? OpenThreadId => ThreadRoot is { } open ? open.Relation?.ThreadRootId ?? open.Id : null;
+
     public bool IsEmpty => _messages.Count == 0;
 
     public long? OldestSeq => _messages.Count == 0 ? null : _messages.Min(x => x.Seq);
@@ -187,7 +193,7 @@ public sealed class ChatTimeline
 
     public MessageDto? AddThreadReply(Guid rootId, MessageDto reply)
     {
-        if (ThreadRoot?.Id == rootId)
+        if (OpenThreadId == rootId)
         {
             // A reply already shown is swapped for its newer form (an edit); a new one is added.
             var held = _threadReplies.FindIndex(x => x.Id == reply.Id);
@@ -216,7 +222,7 @@ public sealed class ChatTimeline
                     thread?.Participated == true || reply.SenderId == selfId)),
         };
         _messages[index] = updated;
-        if (ThreadRoot?.Id == rootId) ThreadRoot = updated;
+        if (OpenThreadId == rootId) ThreadRoot = updated;
         return updated;
     }
 
@@ -323,7 +329,7 @@ public sealed class ChatTimeline
                 new ThreadSummaryDto(replyCount, latestReply, participated)),
         };
         _messages[index] = updated;
-        if (ThreadRoot?.Id == rootId) ThreadRoot = updated;
+        if (OpenThreadId == rootId) ThreadRoot = updated;
         return updated;
     }
 
