@@ -187,13 +187,18 @@ public class MediaVideoBubble : ComponentBase, IDisposable
             return;
         }
 
-        _requested = Message.Id;
+        var requested = _requested = Message.Id;
         _poster = null;
         _playable = null;
 
         // A transported format nobody can display is named for the download it is,
         // before a poster request that can only ever fail.
         var canPlay = await CanPlayAsync();
+        // A bubble given another message while the probe waited keeps that message's own answer.
+        if (_requested != requested)
+        {
+            return;
+        }
         _playable = canPlay;
 
         if (canPlay)
