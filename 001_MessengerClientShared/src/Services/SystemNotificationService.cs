@@ -58,14 +58,14 @@ public sealed class SystemNotificationService(IJSRuntime js) : ISystemNotificati
     {
         try
         {
-            // The silent flag is not passed here; message notifications always use the script's
-            // own sound behaviour.
+            // Silent when the app plays its own sound, as for an incoming call.
             return await js.InvokeAsync<bool>(
                 "tgNotifications.show",
                 notification.Title,
                 notification.Body,
                 notification.Tag,
-                notification.Url);
+                notification.Url,
+                silent);
         }
         catch (JSException) { return false; }
     }

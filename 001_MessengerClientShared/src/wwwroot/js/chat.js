@@ -111,10 +111,10 @@
             if (permissionStatus) permissionStatus.onchange = null;
             permissionStatus = null;
         },
-        show: function (title, body, tag, url) {
+        show: function (title, body, tag, url, silent) {
             if (!supported() || Notification.permission !== "granted") return false;
             try {
-                var n = new Notification(title, { body: body, tag: tag, silent: true, icon: "_content/Messenger.Client.Shared/images/logo.svg" });
+                var n = new Notification(title, { body: body, tag: tag, silent: !!silent, icon: "_content/Messenger.Client.Shared/images/logo.svg" });
                 n.onclick = function () { openRoute(url); n.close(); };
                 n.onclose = function () { if (shown.get(tag) === n) shown.delete(tag); };
                 shown.set(tag, n);
