@@ -138,10 +138,10 @@ public sealed class IncomingMessageAttentionService
 
     private async Task<string?> ResolveSenderAsync(Guid conversationId, Guid senderId)
     {
-        // Member names are cached per conversation for the life of the service; a sender who
-        // joined later resolves to null until then.
-        if (_memberNames.TryGetValue(conversationId, out var known))
-            return known.GetValueOrDefault(senderId);
+        // Member names are cached per conversation for the life of the service; a sender missing
+        // from the cache (one who joined later) fetches the members again.
+        if (_memberNames.TryGetValue(conversationId, out var known) && known.TryGetValue(senderId, out var name))
+            return name;
 
         try
         {
