@@ -140,7 +140,8 @@ public sealed class IncomingMessageAttentionService
     {
         // Member names are cached per conversation for the life of the service; a sender missing
         // from the cache (one who joined later) fetches the members again.
-        if (_memberNames.TryGetValue(conversationId, out var known) && known.TryGetValue(senderId, out var name))
+        if (_memberNames.TryGetValue(conversationId, out var known)
+            && known.TryGetValue(senderId, out var name))
             return name;
 
         try
