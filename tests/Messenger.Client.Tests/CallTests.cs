@@ -36,11 +36,6 @@ public class CallTests : IAsyncLifetime
         private bool Add(string call) { lock (seen.Sent) seen.Sent.Add(call); return true; }
     }
 
-    private sealed class NoToken : IAccessTokenAccessor
-    {
-        public Task<string?> GetAccessTokenAsync() => Task.FromResult<string?>(null);
-    }
-
     private readonly Seen _seen = new();
     private readonly BunitContext _context = new();
     private WebApplication? _app;

@@ -19,14 +19,13 @@ public class ChatClientTests
     {
         public void JoinConversation(Guid id)
         {
-            lock (joins) joins.Add(id);
-            if (joins.Count == 1) Context.Abort();
+            lock (joins)
+            {
+                joins.Add(id);
+                if (joins.Count > 1) return;
+            }
+            Context.Abort();
         }
-    }
-
-    private sealed class NoToken : IAccessTokenAccessor
-    {
-        public Task<string?> GetAccessTokenAsync() => Task.FromResult<string?>(null);
     }
 
     private static async Task<WebApplication> ServeAsync<THub>(List<Guid> joins) where THub : Hub

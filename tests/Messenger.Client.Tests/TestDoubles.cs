@@ -61,6 +61,12 @@ public static class Tokens
             .Replace('+', '-').Replace('/', '_') + ".sig";
 }
 
+/// <summary>A signed-out client: no access token.</summary>
+public sealed class NoToken : IAccessTokenAccessor
+{
+    public Task<string?> GetAccessTokenAsync() => Task.FromResult<string?>(null);
+}
+
 public static class Poll
 {
     /// <summary>Waits for what renders nothing (what a hub hears, a cache write), then asserts it.</summary>
