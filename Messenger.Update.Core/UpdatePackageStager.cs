@@ -93,18 +93,17 @@ public static class UpdatePackageStager
       string normalized=name.TrimEnd('/');
       if(normalized.Length==0)
         throw new InvalidDataException("Update archive contains an empty path.");
-      var key=normalized;
       if(isDirectory)
       {
         // Paths are compared case-insensitively, so "A/x" and "a/X" collide, as they would on
         // Windows.
-        if(files.Contains(key)||!occupied.Add(key))
+        if(files.Contains(normalized)||!occupied.Add(normalized))
           throw new InvalidDataException("Update archive contains a duplicate or conflicting path.");
-        directories.Add(key);
+        directories.Add(normalized);
       }
       else
       {
-        if(directories.Contains(key)||!files.Add(key))
+        if(directories.Contains(normalized)||!files.Add(normalized))
           throw new InvalidDataException("Update archive contains a duplicate or conflicting path.");
         if(entry.Length<0||entry.Length>limits.MaximumEntryBytes)
           throw new InvalidDataException("Update archive file is larger than the allowed limit.");
