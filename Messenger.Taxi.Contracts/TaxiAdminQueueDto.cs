@@ -1,6 +1,6 @@
 namespace Messenger.Taxi.Contracts;
 
-/// <summary>Security-guard view of one &quot;Taxis&quot; queue.</summary>
+/// <summary>Admin view of one taxi queue.</summary>
 public sealed record TaxiAdminQueueDto(
     Guid Id,
     string Code,

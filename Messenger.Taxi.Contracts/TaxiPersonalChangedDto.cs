@@ -1,5 +1,5 @@
 namespace Messenger.Taxi.Contracts;
 
-/// <summary>Lightweight notification that a personal taxi order assignment for some candidate employee(s) changed.</summary>
+/// <summary>Lightweight notification that the user's own taxi data changed.</summary>
 /// <param name="Reason">Free-form hint describing the change.</param>
 public sealed record TaxiPersonalChangedDto(string Reason);
