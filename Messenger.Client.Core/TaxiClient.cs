@@ -58,16 +58,16 @@ public sealed class TaxiClient(HttpClient http)
 
     public async Task LeaveAsync(Guid queueId, CancellationToken ct = default)
     {
-        using var m = await http.DeleteAsync($"taxi/v1/queues/{queueId}/entries/me", ct);
-        m.EnsureSuccessStatusCode();
+        using var response = await http.DeleteAsync($"taxi/v1/queues/{queueId}/entries/me", ct);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task HeartbeatAsync(Guid queueId, double? latitude = null, double? longitude = null,
         CancellationToken ct = default)
     {
-        using var m = await http.PostAsJsonAsync($"taxi/v1/queues/{queueId}/heartbeat",
+        using var response = await http.PostAsJsonAsync($"taxi/v1/queues/{queueId}/heartbeat",
             new TaxiHeartbeatRequest(latitude, longitude), Json, ct);
-        m.EnsureSuccessStatusCode();
+        response.EnsureSuccessStatusCode();
     }
 
     // --- passenger orders ---
@@ -199,9 +199,9 @@ public sealed class TaxiClient(HttpClient http)
 
     public async Task RateAsync(Guid orderId, int score, string comment, CancellationToken ct = default)
     {
-        using var m = await http.PostAsJsonAsync($"taxi/v1/orders/{orderId}/rating",
+        using var response = await http.PostAsJsonAsync($"taxi/v1/orders/{orderId}/rating",
             new RateTaxiOrderRequest(score, comment), Json, ct);
-        m.EnsureSuccessStatusCode();
+        response.EnsureSuccessStatusCode();
     }
 
     /// <summary>
