@@ -22,7 +22,7 @@ public static class StartupTimeline
     /// Замер JIT на каждой метке: кумулятивно — сколько методов скомпилировано и сколько времени
     /// ушло на компиляцию к этому моменту.
     /// </summary>
-    static readonly List<(string Stage, long At, long Methods, double ms)> JitSamples = [];
+    static readonly List<(string Stage, long At, long Methods, double Ms)> JitSamples = [];
 
     /// <summary>
     /// Часы шкалы в миллисекундах; по умолчанию — <see cref="Environment.TickCount64"/>.
@@ -191,7 +191,7 @@ public static class StartupTimeline
             // empty string.
             if (total == 0) return "";
             var culture = CultureInfo.GetCultureInfo("ru-RU");
-            List<(string Stage, long At, long Methods, double ms)> samples;
+            List<(string Stage, long At, long Methods, double Ms)> samples;
             using (Gate.EnterScope())
                 samples = JitSamples.OrderBy(x => x.At).ToList();
             var parts = new List<string>();
@@ -199,8 +199,8 @@ public static class StartupTimeline
             foreach (var s in samples)
             {
                 // Each part shows the JIT time and method count added since the previous sample.
-                parts.Add($"{s.Stage} +{s.ms - beforeMs:0} мс/{s.Methods - before}");
-                before = s.Methods; beforeMs = s.ms;
+                parts.Add($"{s.Stage} +{s.Ms - beforeMs:0} мс/{s.Methods - before}");
+                before = s.Methods; beforeMs = s.Ms;
             }
             // The remainder covers compilation after the last mark, up to the moment of this call.
             parts.Add($"дальше +{totalTime.TotalMilliseconds - beforeMs:0} мс/{total - before}");
@@ -215,7 +215,7 @@ public static class StartupTimeline
     public static StartupSummary Summarize()
     {
         var marks = Marks.ToList();
-        List<(string Stage, long At, long Methods, double ms)> jit;
+        List<(string Stage, long At, long Methods, double Ms)> jit;
         using (Gate.EnterScope()) jit = JitSamples.OrderBy(x => x.At).ToList();
         var window = marks.FindIndex(x => x.Stage == WindowStage);
         var beforeWindow = window > 0 ? marks[window - 1].Ms : 0L;
@@ -230,8 +230,8 @@ public static class StartupTimeline
         {
             // Samples are cumulative, so each stage gets the difference from the previous sample
             // in time order, not the running total.
-            jitByStage[s.Stage] = (s.ms - beforeMs, s.Methods - before);
-            before = s.Methods; beforeMs = s.ms;
+            jitByStage[s.Stage] = (s.Ms - beforeMs, s.Methods - before);
+            before = s.Methods; beforeMs = s.Ms;
         }
         // A stage with no JIT sample, such as a browser mark, gets zero time and zero methods.
         var stages = visible.Select(x => new StartupStage(
