@@ -84,7 +84,7 @@ public sealed class VoiceRecorder(IJSRuntime js) : IAsyncDisposable
             contentType,
             FileName(contentType),
             Math.Max(1, duration),
-            Messenger.Contracts.Waveform.Downsample(Peaks(clip), 56));
+            Messenger.Contracts.Waveform.Downsample(Peaks(clip), Messenger.Contracts.Waveform.TargetBars));
     }
 
     private static JsonElement? Field(JsonElement clip, string name, JsonValueKind kind) =>
