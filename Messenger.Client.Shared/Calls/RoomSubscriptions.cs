@@ -26,7 +26,7 @@ public sealed class RoomSubscriptions
 		}
 
 		// The spotlight gets the bitrate. A shared screen is the single track the client sends at full resolution - it just
-		// propagates the source canvas (§5; built here as of §3 step 4) - and makes a web tab readable (§4).
+		// propagates the source canvas (§5) - and makes a web tab readable (§4).
 		if (spotlight is not null && !spotlight.IsSelf)
 		{
 			// Screen and camera are separate keys, so a spotlighted sharer keeps a Low camera tile
