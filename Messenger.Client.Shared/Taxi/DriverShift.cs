@@ -41,15 +41,15 @@ public sealed class DriverShift
     }
 
     /// <summary>Доска очереди; <c>Me</c> — моё место в ней, если я на линии.</summary>
-    public TaxiQueueBoardDto Board { get; private set; }
+    public TaxiQueueBoardDto? Board { get; private set; }
 
     /// <summary>Предложенный мне заказ и отсчёт времени на ответ.</summary>
     public OfferCountdown Countdown { get; }
 
     /// <summary>Мой заказ в работе. Null — ни подачи, ни поездки.</summary>
-    public TaxiDriverOrderDto Order { get; private set; }
+    public TaxiDriverOrderDto? Order { get; private set; }
 
-    public string Error { get; private set; }
+    public string? Error { get; private set; }
     public bool Busy { get; private set; }
 
     /// <summary>На линии — у меня есть место в очереди.</summary>
@@ -267,7 +267,7 @@ public sealed class DriverShift
             });
     }
 
-    private Task AdvanceAsync(Func<Guid, CancellationToken, Task<TaxiDriverOrderDto>> action, CancellationToken ct)
+    private Task AdvanceAsync(Func<Guid, CancellationToken, Task<TaxiDriverOrderDto?>> action, CancellationToken ct)
     {
         var order = Order;
         return order is null

@@ -8,7 +8,7 @@ namespace Messenger.Client.Shared.Taxi;
 public sealed class OfferCountdown
 {
     TimeProvider _timeProvider;
-    TaxiOfferDto _offer;
+    TaxiOfferDto? _offer;
 
     public OfferCountdown(TimeProvider timeProvider)
     {
@@ -17,7 +17,7 @@ public sealed class OfferCountdown
 
     public TaxiOfferDto? Offer => _offer;
 
-    public void Start(TaxiOfferDto offer) => _offer = offer;
+    public void Start(TaxiOfferDto? offer) => _offer = offer;
 
     public void Stop() => _offer = null;
 
