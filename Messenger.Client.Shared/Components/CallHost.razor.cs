@@ -344,9 +344,9 @@ public partial class CallHost : IAsyncDisposable
         StateHasChanged();
     }
 
-    private static async Task Quietly(Func<Task> sound)
+    private static async Task Quietly(Func<Task> work)
     {
-        try { await sound(); }
+        try { await work(); }
         catch (JSException e) { Console.WriteLine($"tgCall: {e.Message}"); }
     }
 
