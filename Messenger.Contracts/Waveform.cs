@@ -53,8 +53,7 @@ public static class Waveform
             rmsPerBar[i] = peak;
         }
 
-        IReadOnlyList<int> out_ = [.. rmsPerBar.Select(ToAmplitude)];
-        return out_;
+        return [.. rmsPerBar.Select(ToAmplitude)];
     }
 
     private static int ToAmplitude(double rms)
