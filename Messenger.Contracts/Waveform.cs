@@ -18,8 +18,8 @@ public static class Waveform
 
     // Silence floor 0.006 linear (≈ -44 dBFS); full-scale anchor 0.25 linear (≈ -12 dBFS).
     private const double RmsSilenceFloor = 0.006;
-    private static readonly double SilenceFloorDb = 20.0 * Math.Log10(0.006);
-    private static readonly double FullScaleDb = 20.0 * Math.Log10(0.25);
+    private static readonly double SilenceFloorDb = 20.0 * Math.Log10(RmsSilenceFloor);
+    private static readonly double FullScaleDb = 20.0 * Math.Log10(RmsFullScale);
     private const double RmsFullScale = 0.25;
 
     /// <summary>
@@ -75,7 +75,7 @@ public static class Waveform
             (db - SilenceFloorDb) / (FullScaleDb - SilenceFloorDb),
             0.0,
             1.0);
-        return (int)Math.Round(normalized * 100.0);
+        return (int)Math.Round(normalized * MaxAmplitude);
     }
 
     /// <summary>
