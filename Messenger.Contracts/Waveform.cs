@@ -17,10 +17,10 @@ public static class Waveform
     public const int MaxAmplitude = 100;
 
     // Silence floor 0.006 linear (≈ -44 dBFS); full-scale anchor 0.25 linear (≈ -12 dBFS).
-    private const double RmsSilenceFloor = 0.006;
-    private static readonly double SilenceFloorDb = 20.0 * Math.Log10(RmsSilenceFloor);
-    private static readonly double FullScaleDb = 20.0 * Math.Log10(RmsFullScale);
-    private const double RmsFullScale = 0.25;
+    private const double SilenceFloor = 0.006;
+    private static readonly double SilenceFloorDb = 20.0 * Math.Log10(SilenceFloor);
+    private static readonly double FullScaleDb = 20.0 * Math.Log10(FullScale);
+    private const double FullScale = 0.25;
 
     /// <summary>
     /// Downsamples raw PCM into the on-wire envelope using the per-bucket peak magnitude.
@@ -35,7 +35,7 @@ public static class Waveform
         bars = Math.Clamp(bars, 1, MaxBars);
         if (samples.Count == 0) { return Array.Empty<int>(); }
 
-        var rmsPerBar = new double[bars];
+        var peakPerBar = new double[bars];
         for (var i = 0; i < bars; i++)
         {
             // The long cast keeps i * Count from overflowing int on long recordings. Buckets split
@@ -50,25 +50,25 @@ public static class Waveform
             {
                 peak = Math.Max(peak, Math.Abs(samples[j]));
             }
-            rmsPerBar[i] = peak;
+            peakPerBar[i] = peak;
         }
 
-        return [.. rmsPerBar.Select(ToAmplitude)];
+        return [.. peakPerBar.Select(ToAmplitude)];
     }
 
-    private static int ToAmplitude(double rms)
+    private static int ToAmplitude(double peak)
     {
         // The input is the per-bar peak magnitude. Non-finite values and
         // anything at or below the silence floor map to 0.
-        rms = Math.Abs(rms);
+        peak = Math.Abs(peak);
         // NaN and infinity would otherwise reach Log10 and the int cast, so they map to 0 here.
-        if (!double.IsFinite(rms) || rms <= RmsSilenceFloor)
+        if (!double.IsFinite(peak) || peak <= SilenceFloor)
         {
             return 0;
         }
 
         // Levels above full scale saturate at 100.
-        var db = 20.0 * Math.Log10(Math.Min(rms, RmsFullScale));
+        var db = 20.0 * Math.Log10(Math.Min(peak, FullScale));
         // Worked example: a peak of 0.05 gives about -26.0 dB. That is (-26.0 + 44.4) / 32.4 ≈
         // 0.57, which becomes 57. A peak of 0.25 or more gives 100.
         var normalized = Math.Clamp(
