@@ -12,7 +12,7 @@ public static class PhotoQualities
     public static PhotoQualityLevel Default => All[1];
     public static bool IsKnown(string name) => All.Any(level => Matches(level, name));
     /// <summary>
-    /// Unknown, differently cased or null names fall back to Default instead of failing; names
+    /// Unknown or null names fall back to Default instead of failing; names
     /// match ignoring case, so "HIGH" picks the high level.
     /// </summary>
     public static PhotoQualityLevel Of(string name) => All.FirstOrDefault(level => Matches(level, name)) ?? Default;
