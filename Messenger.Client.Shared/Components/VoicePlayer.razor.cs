@@ -86,8 +86,8 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
     /// until a successful analysis replaces _bars.
     /// </summary>
     IReadOnlyList<int> Bars => _bars ??= Media?.Waveform is { Count: > 0 } stored
-        ? Messenger.Contracts.Waveform.Densify(stored, 56)
-        : new int[56];
+        ? Messenger.Contracts.Waveform.Densify(stored, Messenger.Contracts.Waveform.TargetBars)
+        : new int[Messenger.Contracts.Waveform.TargetBars];
 
     string TrackTitle => HasUsableStoredWaveform || _waveformAvailable
         ? "Перемотка голосового сообщения"
@@ -192,11 +192,11 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
 
             // The bar count requested matches Bars. A null or empty result leaves
             // _waveformAvailable false, so the next visibility or play tries again.
-            var raw = await Call<double[]?>("tgWaveform.analyze", OwnerId, url, 56);
+            var raw = await Call<double[]?>("tgWaveform.analyze", OwnerId, url, Messenger.Contracts.Waveform.TargetBars);
             if (_disposed || token.IsCancellationRequested || raw is not { Length: > 0 })
                 return;
 
-            _bars = Messenger.Contracts.Waveform.Downsample(raw, 56);
+            _bars = Messenger.Contracts.Waveform.Downsample(raw, Messenger.Contracts.Waveform.TargetBars);
             _waveformAvailable = true;
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
