@@ -454,109 +454,109 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
 
     Task<T> Call<T>(string identifier, params object?[] args) => JsCall.Async<T>(JS, Log, identifier, args);
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
+        builder.OpenElement(0, "div");
         // A null condition part concatenates as an empty string, leaving only extra spaces in the
         // class list.
-        __builder.AddAttribute(1, "class", "voice " + (Mine ? "mine" : null) + " " + (_failed ? "failed" : null));
-        __builder.OpenElement(2, "button");
-        __builder.AddAttribute(3, "type", "button");
-        __builder.AddAttribute(4, "class", "voice-btn");
-        __builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Toggle));
-        __builder.AddAttribute(6, "disabled", _loading);
-        __builder.AddAttribute(7, "title", PlayLabel);
-        __builder.AddAttribute(8, "aria-label", PlayLabel);
+        builder.AddAttribute(1, "class", "voice " + (Mine ? "mine" : null) + " " + (_failed ? "failed" : null));
+        builder.OpenElement(2, "button");
+        builder.AddAttribute(3, "type", "button");
+        builder.AddAttribute(4, "class", "voice-btn");
+        builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Toggle));
+        builder.AddAttribute(6, "disabled", _loading);
+        builder.AddAttribute(7, "title", PlayLabel);
+        builder.AddAttribute(8, "aria-label", PlayLabel);
         if (_loading)
         {
-            TypeInference.CreateMudProgressCircular_0(__builder, 9, 10, true, 11, MudBlazor.Size.Small);
+            TypeInference.CreateMudProgressCircular(builder, 9, 10, true, 11, MudBlazor.Size.Small);
         }
         else
         {
-            TypeInference.CreateMudIcon_1(__builder, 12, 13, _playing ? "<path d=\"M8 19c1.1 0 2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2v10c0 1.1.9 2 2 2zm6-12v10c0 1.1.9 2 2 2s2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2z\"/>" : "<path d=\"M8 6.82v10.36c0 .79.87 1.27 1.54.84l8.14-5.18c.62-.39.62-1.29 0-1.69L9.54 5.98C8.87 5.55 8 6.03 8 6.82z\"/>", 14);
+            TypeInference.CreateMudIcon(builder, 12, 13, _playing ? "<path d=\"M8 19c1.1 0 2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2v10c0 1.1.9 2 2 2zm6-12v10c0 1.1.9 2 2 2s2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2z\"/>" : "<path d=\"M8 6.82v10.36c0 .79.87 1.27 1.54.84l8.14-5.18c.62-.39.62-1.29 0-1.69L9.54 5.98C8.87 5.55 8 6.03 8 6.82z\"/>", 14);
         }
-        __builder.CloseElement();
-        __builder.AddMarkupContent(15, "\r\n\r\n    ");
-        __builder.OpenElement(16, "div");
-        __builder.AddAttribute(17, "class", "voice-body");
-        __builder.OpenElement(18, "div");
-        __builder.AddAttribute(19, "class", "wave");
-        __builder.AddAttribute(20, "role", "slider");
-        __builder.AddAttribute(21, "tabindex", "0");
-        __builder.AddAttribute(22, "aria-label", "Перемотка голосового сообщения");
-        __builder.AddAttribute(23, "title", TrackTitle);
-        __builder.AddAttribute(24, "aria-valuemin", "0");
+        builder.CloseElement();
+        builder.AddMarkupContent(15, "\r\n\r\n    ");
+        builder.OpenElement(16, "div");
+        builder.AddAttribute(17, "class", "voice-body");
+        builder.OpenElement(18, "div");
+        builder.AddAttribute(19, "class", "wave");
+        builder.AddAttribute(20, "role", "slider");
+        builder.AddAttribute(21, "tabindex", "0");
+        builder.AddAttribute(22, "aria-label", "Перемотка голосового сообщения");
+        builder.AddAttribute(23, "title", TrackTitle);
+        builder.AddAttribute(24, "aria-valuemin", "0");
         // The slider exposes whole seconds. aria-valuetext carries the formatted clock.
-        __builder.AddAttribute(25, "aria-valuemax", (int)Math.Round(Total));
-        __builder.AddAttribute(26, "aria-valuenow", (int)Math.Round(Shown));
-        __builder.AddAttribute(27, "aria-valuetext", MessagePresentation.Clock(Shown));
-        __builder.AddAttribute(28, "onpointerdown", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerDown));
-        __builder.AddAttribute(29, "onpointermove", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerMove));
-        __builder.AddAttribute(30, "onpointerup", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerUp));
+        builder.AddAttribute(25, "aria-valuemax", (int)Math.Round(Total));
+        builder.AddAttribute(26, "aria-valuenow", (int)Math.Round(Shown));
+        builder.AddAttribute(27, "aria-valuetext", MessagePresentation.Clock(Shown));
+        builder.AddAttribute(28, "onpointerdown", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerDown));
+        builder.AddAttribute(29, "onpointermove", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerMove));
+        builder.AddAttribute(30, "onpointerup", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerUp));
         // A cancelled pointer ends the drag the same way a release does, including the seek.
-        __builder.AddAttribute(31, "onpointercancel", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerUp));
-        __builder.AddAttribute(32, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
-        __builder.AddElementReferenceCapture(33, (__value) => {
-            _track = __value;
+        builder.AddAttribute(31, "onpointercancel", EventCallback.Factory.Create<PointerEventArgs>(this, OnPointerUp));
+        builder.AddAttribute(32, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
+        builder.AddElementReferenceCapture(33, (value) => {
+            _track = value;
         }
         );
         for (var i = 0; i < Bars.Count; i++)
         {
-            __builder.OpenElement(34, "span");
-            __builder.AddAttribute(35, "class", "bar " + (i < PlayedBars ? "played" : null));
-            __builder.AddAttribute(36, "style", BarStyle(Bars[i]));
-            __builder.CloseElement();
+            builder.OpenElement(34, "span");
+            builder.AddAttribute(35, "class", "bar " + (i < PlayedBars ? "played" : null));
+            builder.AddAttribute(36, "style", BarStyle(Bars[i]));
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.AddMarkupContent(37, "\r\n\r\n        ");
-        __builder.OpenElement(38, "div");
-        __builder.AddAttribute(39, "class", "voice-footer");
-        __builder.OpenElement(40, "span");
-        __builder.AddAttribute(41, "class", "voice-time");
+        builder.CloseElement();
+        builder.AddMarkupContent(37, "\r\n\r\n        ");
+        builder.OpenElement(38, "div");
+        builder.AddAttribute(39, "class", "voice-footer");
+        builder.OpenElement(40, "span");
+        builder.AddAttribute(41, "class", "voice-time");
         // A failure message replaces the time. Position appears only once it is above zero.
         if (_failed)
         {
-            __builder.AddMarkupContent(42, "<span class=\"voice-error\">не удалось воспроизвести</span>");
+            builder.AddMarkupContent(42, "<span class=\"voice-error\">не удалось воспроизвести</span>");
         }
         else if (Shown > 0)
         {
-            __builder.AddContent(43, MessagePresentation.Clock(Shown));
-            __builder.AddContent(44, " / ");
-            __builder.AddContent(45, MessagePresentation.Clock(Total));
+            builder.AddContent(43, MessagePresentation.Clock(Shown));
+            builder.AddContent(44, " / ");
+            builder.AddContent(45, MessagePresentation.Clock(Total));
         }
         else
         {
-            __builder.AddContent(46, MessagePresentation.Clock(Total));
+            builder.AddContent(46, MessagePresentation.Clock(Total));
         }
-        __builder.CloseElement();
-        __builder.AddMarkupContent(47, "\r\n\r\n            ");
-        __builder.OpenElement(48, "button");
-        __builder.AddAttribute(49, "type", "button");
-        __builder.AddAttribute(50, "class", "voice-speed");
-        __builder.AddAttribute(51, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CycleSpeed));
-        __builder.AddAttribute(52, "title", "Скорость воспроизведения");
-        __builder.AddAttribute(53, "aria-label", "Скорость воспроизведения, " + PlaybackSpeed.Label(_speed));
-        __builder.AddContent(54, PlaybackSpeed.Label(_speed));
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(47, "\r\n\r\n            ");
+        builder.OpenElement(48, "button");
+        builder.AddAttribute(49, "type", "button");
+        builder.AddAttribute(50, "class", "voice-speed");
+        builder.AddAttribute(51, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CycleSpeed));
+        builder.AddAttribute(52, "title", "Скорость воспроизведения");
+        builder.AddAttribute(53, "aria-label", "Скорость воспроизведения, " + PlaybackSpeed.Label(_speed));
+        builder.AddContent(54, PlaybackSpeed.Label(_speed));
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     private static class TypeInference
     {
-        public static void CreateMudProgressCircular_0(RenderTreeBuilder __builder, int seq, int __seq0, bool __arg0, int __seq1, MudBlazor.Size __arg1)
+        public static void CreateMudProgressCircular(RenderTreeBuilder builder, int seq, int indeterminateSeq, bool indeterminate, int sizeSeq, MudBlazor.Size size)
         {
-            __builder.OpenComponent<global::MudBlazor.MudProgressCircular>(seq);
-            __builder.AddComponentParameter(__seq0, "Indeterminate", __arg0);
-            __builder.AddComponentParameter(__seq1, "Size", __arg1);
-            __builder.CloseComponent();
+            builder.OpenComponent<global::MudBlazor.MudProgressCircular>(seq);
+            builder.AddComponentParameter(indeterminateSeq, "Indeterminate", indeterminate);
+            builder.AddComponentParameter(sizeSeq, "Size", size);
+            builder.CloseComponent();
         }
-        public static void CreateMudIcon_1(RenderTreeBuilder __builder, int seq, int __seq0, string __arg0, int __seq1)
+        public static void CreateMudIcon(RenderTreeBuilder builder, int seq, int iconSeq, string icon, int __seq1)
         {
-            __builder.OpenComponent<global::MudBlazor.MudIcon>(seq);
-            __builder.AddComponentParameter(__seq0, "Icon", __arg0);
-            __builder.CloseComponent();
+            builder.OpenComponent<global::MudBlazor.MudIcon>(seq);
+            builder.AddComponentParameter(iconSeq, "Icon", icon);
+            builder.CloseComponent();
         }
     }
 }
