@@ -473,7 +473,7 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
         }
         else
         {
-            TypeInference.CreateMudIcon(builder, 12, 13, _playing ? "<path d=\"M8 19c1.1 0 2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2v10c0 1.1.9 2 2 2zm6-12v10c0 1.1.9 2 2 2s2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2z\"/>" : "<path d=\"M8 6.82v10.36c0 .79.87 1.27 1.54.84l8.14-5.18c.62-.39.62-1.29 0-1.69L9.54 5.98C8.87 5.55 8 6.03 8 6.82z\"/>", 14);
+            TypeInference.CreateMudIcon(builder, 12, 13, _playing ? "<path d=\"M8 19c1.1 0 2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2v10c0 1.1.9 2 2 2zm6-12v10c0 1.1.9 2 2 2s2-.9 2-2V7c0-1.1-.9-2-2-2s-2 .9-2 2z\"/>" : "<path d=\"M8 6.82v10.36c0 .79.87 1.27 1.54.84l8.14-5.18c.62-.39.62-1.29 0-1.69L9.54 5.98C8.87 5.55 8 6.03 8 6.82z\"/>");
         }
         builder.CloseElement();
         builder.AddMarkupContent(15, "\r\n\r\n    ");
@@ -552,7 +552,7 @@ public class VoicePlayer : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(sizeSeq, "Size", size);
             builder.CloseComponent();
         }
-        public static void CreateMudIcon(RenderTreeBuilder builder, int seq, int iconSeq, string icon, int __seq1)
+        public static void CreateMudIcon(RenderTreeBuilder builder, int seq, int iconSeq, string icon)
         {
             builder.OpenComponent<global::MudBlazor.MudIcon>(seq);
             builder.AddComponentParameter(iconSeq, "Icon", icon);
