@@ -189,7 +189,7 @@ public sealed class LocationViewer : ComponentBase, IDisposable
         builder.AddComponentParameter(44, "Zoom", _zoom);
         builder.AddComponentParameter(45, "ZoomChanged", EventCallback.Factory.Create<int>(this, SetZoom));
         builder.AddComponentParameter(46, "Live", IsActive);
-        builder.AddComponentParameter(47, "Dark", (bool?)true);
+        builder.AddComponentParameter(47, "Dark", true);
         builder.CloseComponent();
         builder.CloseElement();
         builder.AddMarkupContent(48, "\r\n\r\n    ");
