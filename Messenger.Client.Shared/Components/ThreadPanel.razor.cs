@@ -11,7 +11,7 @@ namespace Messenger.Client.Shared.Components;
 
 /// <summary>
 /// Правая панель треда: корневое сообщение, список ответов (oldest-first —
-/// ответ добавляется внизу, как в <c>ConversationView</c>) и поле отправки
+/// ответ добавляется внизу, как в <c>ChatView</c>) и поле отправки
 /// ответа. Само отправляет ответ через <see cref="ChatClient.SendReplyAsync"/>;
 /// готовое сообщение отдаёт наверх (<see cref="OnSent"/>) — владелец решает,
 /// добавлять ли в <c>Replies</c>.
