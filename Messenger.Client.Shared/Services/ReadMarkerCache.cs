@@ -25,11 +25,9 @@ public sealed class ReadMarkerCache(IClientCache cache)
             ReadMarkersDto? current = await cache.GetReadMarkersAsync(conversationId);
             // Null inputs and missing cache entries count as 0; e.g. cached 12 with new 9 keeps
             // 12, so markers never move back.
-            long receipt = Math.Max(current?.ReadReceiptSeq ?? 0, receiptSeq ?? 0);
-            long fullyRead = Math.Max(current?.FullyReadSeq ?? 0, fullyReadSeq ?? 0);
             var next = new ReadMarkersDto(
-                receipt,
-                fullyRead,
+                Math.Max(current?.ReadReceiptSeq ?? 0, receiptSeq ?? 0),
+                Math.Max(current?.FullyReadSeq ?? 0, fullyReadSeq ?? 0),
                 Math.Max(current?.OthersReadUpTo ?? 0, othersReadUpTo ?? 0));
             // Skips the write when nothing advanced; this relies on ReadMarkersDto value equality.
             if (next != current)
