@@ -36,7 +36,7 @@ public sealed class NotificationLifecycleService : IDisposable
 
     public void Start()
     {
-        // Unlike Dispose, this flag is not locked, so Start and Dispose should be called from one
+        // As in Dispose, this flag is not locked, so Start and Dispose should be called from one
         // thread.
         if (_started)
         {
