@@ -63,9 +63,9 @@ public partial class Agreement : ComponentBase
         {
             // Reports which client kind accepted: "web" only when the auth base path is exactly
             // "/auth".
-            var endpoint = AuthEndpoints.BasePath == "/auth" ? "web" : "native";
+            var source = AuthEndpoints.BasePath == "/auth" ? "web" : "native";
             using var response = await Http.PostAsJsonAsync("/legal/agreement/accept",
-                new AcceptAgreementRequest(Version, endpoint));
+                new AcceptAgreementRequest(Version, source));
             if (response.IsSuccessStatusCode)
             {
                 Nav.NavigateTo("/", forceLoad: false, replace: true);
