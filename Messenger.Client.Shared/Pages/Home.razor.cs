@@ -271,8 +271,8 @@ namespace Messenger.Client.Shared.Pages
                     {
                         // The cached avatar data is reused only while the avatar key is unchanged.
                         // A new key stores null so the stale image isn't shown.
-                        var bytes = cached is not null && cached.User.AvatarKey == me.AvatarKey ? cached.AvatarDataUrl : null;
-                        try { await Cache.SaveProfileAsync(new CachedProfile(me, bytes, DateTimeOffset.UtcNow)); } catch { }
+                        var avatarDataUrl = cached is not null && cached.User.AvatarKey == me.AvatarKey ? cached.AvatarDataUrl : null;
+                        try { await Cache.SaveProfileAsync(new CachedProfile(me, avatarDataUrl, DateTimeOffset.UtcNow)); } catch { }
                     }
                 }
             }
