@@ -44,66 +44,66 @@ public class ComposerField : ComponentBase
     /// Sequence numbers have to stay fixed for each call site so Blazor's diff can match nodes
     /// between renders. The two button branches use separate ranges, 15–21 and 22–29.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "field");
-        __builder.OpenComponent<MudTextField<string>>(2);
-        __builder.AddComponentParameter(3, "Placeholder", "Сообщение…");
-        __builder.AddComponentParameter(4, "Variant", Variant.Outlined);
-        __builder.AddComponentParameter(5, "Margin", Margin.Dense);
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "field");
+        builder.OpenComponent<MudTextField<string>>(2);
+        builder.AddComponentParameter(3, "Placeholder", "Сообщение…");
+        builder.AddComponentParameter(4, "Variant", Variant.Outlined);
+        builder.AddComponentParameter(5, "Margin", Margin.Dense);
         // Immediate: the text reaches the composer on every keystroke, so the send button
         // appears while typing and Enter sends what is typed (AutoGrow is Sizing in MudBlazor 9).
-        __builder.AddComponentParameter(6, "Immediate", true);
-        __builder.AddComponentParameter(7, "Lines", 1);
-        __builder.AddComponentParameter(8, "Sizing", InputSizing.Auto);
-        __builder.AddComponentParameter(9, "MaxLines", 5);
-        __builder.AddComponentParameter(10, "Underline", false);
-        __builder.AddComponentParameter(11, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, KeyDown));
-        __builder.AddComponentParameter(12, "aria-label", "Текст сообщения");
-        __builder.AddComponentParameter(13, "Value", Composer.Text);
+        builder.AddComponentParameter(6, "Immediate", true);
+        builder.AddComponentParameter(7, "Lines", 1);
+        builder.AddComponentParameter(8, "Sizing", InputSizing.Auto);
+        builder.AddComponentParameter(9, "MaxLines", 5);
+        builder.AddComponentParameter(10, "Underline", false);
+        builder.AddComponentParameter(11, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, KeyDown));
+        builder.AddComponentParameter(12, "aria-label", "Текст сообщения");
+        builder.AddComponentParameter(13, "Value", Composer.Text);
         // The text is written straight into the shared composer, and only then is the owner
         // notified. This order lets OnTextChanged see the new text.
-        __builder.AddComponentParameter(14, "ValueChanged", EventCallback.Factory.Create<string>(this, value =>
+        builder.AddComponentParameter(14, "ValueChanged", EventCallback.Factory.Create<string>(this, value =>
         {
             Composer.Text = value;
             TextChanged();
         }));
-        __builder.CloseComponent();
-        __builder.CloseElement();
+        builder.CloseComponent();
+        builder.CloseElement();
 
         // With empty text and no edit in progress, the button switches to voice recording. As soon
         // as text appears, the next render swaps in the send button.
         if (!Composer.IsEditing && !Composer.HasText)
         {
-            __builder.OpenComponent<MudIconButton>(15);
-            __builder.AddComponentParameter(16, "Class", "send-btn");
-            __builder.AddComponentParameter(17, "Icon", MicrophoneIcon);
-            __builder.AddComponentParameter(18, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnStartRecording));
+            builder.OpenComponent<MudIconButton>(15);
+            builder.AddComponentParameter(16, "Class", "send-btn");
+            builder.AddComponentParameter(17, "Icon", MicrophoneIcon);
+            builder.AddComponentParameter(18, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnStartRecording));
             // Recording is only blocked when offline. The Sending flag does not apply to it.
-            __builder.AddComponentParameter(19, "Disabled", !Connected);
-            __builder.AddComponentParameter(20, "title", "Записать голосовое");
-            __builder.AddComponentParameter(21, "aria-label", "Записать голосовое сообщение");
-            __builder.CloseComponent();
+            builder.AddComponentParameter(19, "Disabled", !Connected);
+            builder.AddComponentParameter(20, "title", "Записать голосовое");
+            builder.AddComponentParameter(21, "aria-label", "Записать голосовое сообщение");
+            builder.CloseComponent();
             // The early return skips the send button, so exactly one of the two buttons is ever
             // rendered.
             return;
         }
 
-        __builder.OpenComponent<MudIconButton>(22);
+        builder.OpenComponent<MudIconButton>(22);
         // When not sending, the class ends with a trailing space ("send-btn "). That is harmless
         // for CSS matching.
-        __builder.AddComponentParameter(23, "Class", "send-btn " + (Sending ? "sending" : ""));
-        __builder.AddComponentParameter(24, "Icon", Composer.IsEditing ? SaveIcon : SendIcon);
-        __builder.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnSend));
+        builder.AddComponentParameter(23, "Class", "send-btn " + (Sending ? "sending" : ""));
+        builder.AddComponentParameter(24, "Icon", Composer.IsEditing ? SaveIcon : SendIcon);
+        builder.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OnSend));
         // The button is blocked while a send is in flight, so a second click cannot submit the
         // same message twice.
-        __builder.AddComponentParameter(26, "Disabled", !Connected || Sending);
+        builder.AddComponentParameter(26, "Disabled", !Connected || Sending);
         // This marker attribute identifies the submit button from outside the component, for
         // example from browser script.
-        __builder.AddComponentParameter(27, "data-composer-submit", "true");
-        __builder.AddComponentParameter(28, "title", Composer.IsEditing ? "Сохранить изменения" : "Отправить");
-        __builder.AddComponentParameter(29, "aria-label", Composer.IsEditing ? "Сохранить изменения" : "Отправить сообщение");
-        __builder.CloseComponent();
+        builder.AddComponentParameter(27, "data-composer-submit", "true");
+        builder.AddComponentParameter(28, "title", Composer.IsEditing ? "Сохранить изменения" : "Отправить");
+        builder.AddComponentParameter(29, "aria-label", Composer.IsEditing ? "Сохранить изменения" : "Отправить сообщение");
+        builder.CloseComponent();
     }
 }

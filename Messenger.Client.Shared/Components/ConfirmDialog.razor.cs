@@ -51,10 +51,10 @@ public class ConfirmDialog : ComponentBase
     /// </summary>
     private void Confirm() => MudDialog.Close(DialogResult.Ok(true));
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<MudDialog>(0);
-        __builder.AddAttribute(1, "DialogContent", (RenderFragment)(content =>
+        builder.OpenComponent<MudDialog>(0);
+        builder.AddAttribute(1, "DialogContent", (RenderFragment)(content =>
         {
             content.OpenElement(2, "div");
             content.AddAttribute(3, "class", "pa-2");
@@ -69,7 +69,7 @@ public class ConfirmDialog : ComponentBase
             content.CloseComponent();
             content.CloseElement();
         }));
-        __builder.AddAttribute(14, "DialogActions", (RenderFragment)(actions =>
+        builder.AddAttribute(14, "DialogActions", (RenderFragment)(actions =>
         {
             actions.OpenComponent<MudButton>(15);
             actions.AddComponentParameter(16, "Variant", Variant.Text);
@@ -84,6 +84,6 @@ public class ConfirmDialog : ComponentBase
             actions.AddAttribute(25, "ChildContent", (RenderFragment)(text => text.AddContent(26, ConfirmText)));
             actions.CloseComponent();
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 }

@@ -40,7 +40,7 @@ public class ConversationFilterBar : ComponentBase, IDisposable
     /// </summary>
     private void OnChanged() => _ = InvokeAsync(StateHasChanged);
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // When the filter reports it should not be shown for the current items, nothing is
         // rendered at all.
@@ -49,25 +49,25 @@ public class ConversationFilterBar : ComponentBase, IDisposable
             return;
         }
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "conv-filters");
-        __builder.AddAttribute(2, "role", "tablist");
-        __builder.AddAttribute(3, "aria-label", "Отбор бесед");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "conv-filters");
+        builder.AddAttribute(2, "role", "tablist");
+        builder.AddAttribute(3, "aria-label", "Отбор бесед");
         foreach (var scope in Scopes)
         {
             // Each iteration of the loop reuses the same sequence numbers 4–10. This is valid for
             // Blazor because they refer to the same source position.
-            __builder.OpenElement(4, "button");
-            __builder.AddAttribute(5, "type", "button");
-            __builder.AddAttribute(6, "role", "tab");
-            __builder.AddAttribute(7, "class", "chip " + (Filter.Scope == scope ? "on" : null));
-            __builder.AddAttribute(8, "aria-selected", Filter.Scope == scope ? "true" : "false");
+            builder.OpenElement(4, "button");
+            builder.AddAttribute(5, "type", "button");
+            builder.AddAttribute(6, "role", "tab");
+            builder.AddAttribute(7, "class", "chip " + (Filter.Scope == scope ? "on" : null));
+            builder.AddAttribute(8, "aria-selected", Filter.Scope == scope ? "true" : "false");
             // The lambda captures the loop variable. foreach gives each iteration its own copy, so
             // each chip selects its own scope.
-            __builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { Filter.Select(scope); }));
-            __builder.AddContent(10, ConversationFilter.Label(scope));
-            __builder.CloseElement();
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { Filter.Select(scope); }));
+            builder.AddContent(10, ConversationFilter.Label(scope));
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 }

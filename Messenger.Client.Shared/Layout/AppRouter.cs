@@ -15,48 +15,48 @@ public class AppRouter : ComponentBase
     [Parameter, EditorRequired]
     public System.Reflection.Assembly AppAssembly { get; set; } = default!;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
         // Cascades the authentication state so that AuthorizeRouteView and the pages can read the
         // sign-in status.
-        __builder.OpenComponent<CascadingAuthenticationState>(0);
-        __builder.AddAttribute(1, "ChildContent", (RenderFragment)(__builder2 =>
+        builder.OpenComponent<CascadingAuthenticationState>(0);
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(content =>
         {
-            __builder2.OpenComponent<Router>(2);
-            __builder2.AddComponentParameter(3, "AppAssembly", AppAssembly);
-            __builder2.AddComponentParameter(4, "AdditionalAssemblies", new[] { typeof(Messenger.Client.Shared.Pages.Home).Assembly });
-            __builder2.AddComponentParameter(5, "NotFoundPage", typeof(Messenger.Client.Shared.Pages.NotFound));
-            __builder2.AddAttribute(6, "Found", (RenderFragment<RouteData>)(routeData => __builder3 =>
+            content.OpenComponent<Router>(2);
+            content.AddComponentParameter(3, "AppAssembly", AppAssembly);
+            content.AddComponentParameter(4, "AdditionalAssemblies", new[] { typeof(Messenger.Client.Shared.Pages.Home).Assembly });
+            content.AddComponentParameter(5, "NotFoundPage", typeof(Messenger.Client.Shared.Pages.NotFound));
+            content.AddAttribute(6, "Found", (RenderFragment<RouteData>)(routeData => found =>
             {
-                __builder3.OpenComponent<AuthorizeRouteView>(7);
-                __builder3.AddComponentParameter(8, "RouteData", routeData);
-                __builder3.AddComponentParameter(9, "DefaultLayout", typeof(MainLayout));
+                found.OpenComponent<AuthorizeRouteView>(7);
+                found.AddComponentParameter(8, "RouteData", routeData);
+                found.AddComponentParameter(9, "DefaultLayout", typeof(MainLayout));
                 // For pages that require authorization, signed-out users are sent to the login
                 // page instead of seeing the content.
-                __builder3.AddAttribute(10, "NotAuthorized", (RenderFragment<AuthenticationState>)(context => __builder4 =>
+                found.AddAttribute(10, "NotAuthorized", (RenderFragment<AuthenticationState>)(context => notAuthorized =>
                 {
-                    __builder4.OpenComponent<RedirectToLogin>(11);
-                    __builder4.CloseComponent();
+                    notAuthorized.OpenComponent<RedirectToLogin>(11);
+                    notAuthorized.CloseComponent();
                 }));
                 // Shown while the authentication state is still being resolved, so the startup
                 // splash stays up until sign-in has been checked.
-                __builder3.AddAttribute(12, "Authorizing", (RenderFragment)(__builder4 =>
+                found.AddAttribute(12, "Authorizing", (RenderFragment)(authorizing =>
                 {
-                    __builder4.AddMarkupContent(13, "<div class=\"auth-splash\" data-startup-splash role=\"status\" aria-live=\"polite\" b-uobnzf1g5c>" +
+                    authorizing.AddMarkupContent(13, "<div class=\"auth-splash\" data-startup-splash role=\"status\" aria-live=\"polite\" b-uobnzf1g5c>" +
                         "<div class=\"auth-splash-logo\" b-uobnzf1g5c><img src=\"_content/Messenger.Client.Shared/images/logo.svg\" alt b-uobnzf1g5c></div>\r\n                        " +
                         "<div class=\"auth-splash-brand\" b-uobnzf1g5c><img src=\"_content/Messenger.Client.Shared/images/logo-wordmark.svg\" alt=\"Bellavo\" b-uobnzf1g5c></div>\r\n                        " +
                         "<div class=\"auth-splash-progress\" aria-hidden=\"true\" b-uobnzf1g5c><span b-uobnzf1g5c></span></div></div>");
                 }));
-                __builder3.CloseComponent();
-                __builder3.AddMarkupContent(14, "\r\n            ");
+                found.CloseComponent();
+                found.AddMarkupContent(14, "\r\n            ");
                 // After each navigation, focus moves to the first h1 on the page.
-                __builder3.OpenComponent<FocusOnNavigate>(15);
-                __builder3.AddComponentParameter(16, "RouteData", routeData);
-                __builder3.AddComponentParameter(17, "Selector", "h1");
-                __builder3.CloseComponent();
+                found.OpenComponent<FocusOnNavigate>(15);
+                found.AddComponentParameter(16, "RouteData", routeData);
+                found.AddComponentParameter(17, "Selector", "h1");
+                found.CloseComponent();
             }));
-            __builder2.CloseComponent();
+            content.CloseComponent();
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 }
